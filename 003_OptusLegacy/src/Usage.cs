@@ -159,7 +159,7 @@ namespace OptusLegacy
                         throw new Exception(String.Format("Usage data was not in the expected form. Failed to parse period end date. Input was {0}. Raw data: {1}", periodEndDateRaw, responseFromServer));
                     }
 
-                    string currentDateRaw = allFound[2].Trim().Substring(allFound[1].Trim().IndexOf("<td >") + "<td >".Length);
+                    string currentDateRaw = allFound[2].Trim().Substring(allFound[2].Trim().IndexOf("<td >") + "<td >".Length);
                     DateTime currDate;
                     // The page shows either a 12-hour time with AM/PM and a two-digit year, or a
                     // 24-hour time with seconds and a four-digit year.
