@@ -1,7 +1,7 @@
 using System;
 using WinForms = System.Windows.Forms;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Keiki.Compatibility;
+using static Keiki.Compatibility;
 using System.Security.Policy;
 
 namespace Keiki

@@ -262,7 +262,7 @@ namespace Keiki
 		/// </summary>
 		new protected static void UpdateThemeHandle()
 		{
-			NativeButtonChromeBase.UpdateThemeHandle();
+			NativeEditChromeBase.UpdateThemeHandle();
 			SetTransitionDurations();
 		}
 		/// <summary>

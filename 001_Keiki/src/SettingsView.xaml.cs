@@ -179,7 +179,7 @@ namespace Keiki
             this.LanguageComboBox.Items.Clear();
             // Entry 0 is the "default language" entry, so entry j + 1 is App.Languages[j].
             // SelectedIndex is compared directly with App.CurrentLanguage on that same scale.
-            this.LanguageComboBox.Items.Add(string.Format(Resources.SettingsWindowLanguageDefault, App.Languages[App.DefaultLanguage].NativeName));
+            this.LanguageComboBox.Items.Add(string.Format(Properties.Resources.SettingsWindowLanguageDefault, App.Languages[App.DefaultLanguage].NativeName));
             for (int j = 0; j < App.Languages.Length; ++j)
                 this.LanguageComboBox.Items.Add(new ComboBoxItem() { Content = App.Languages[j].NativeName });
             this.LanguageComboBox.SelectedIndex = App.CurrentLanguage;
@@ -431,7 +431,7 @@ namespace Keiki
                     // warning and leaves the plugin untrusted, so usage is not refreshed for it
                     // here.
                     Dialogs.PluginUnblockOptions option = Dialogs.PluginUnblockDialog(this);
-                    if (option == Dialogs.PluginUnblockOptions.Continue)
+                    if (option == Dialogs.PluginUnblockOptions.Unblock)
                     {
                         App.UsageRetriever.IsTrusted = true;
                         usageretrieverchanged = true;
@@ -507,7 +507,7 @@ namespace Keiki
                 // called only when the user picks DoNow.
                 App.SetLanguage();
                 Dialogs.RestartDialogOptions option = Dialogs.RestartDialog();
-                if (option == Dialogs.RestartDialogOptions.DoNow)
+                if (option == Dialogs.RestartDialogOptions.Restart)
                     App.Shutdown(true);
             }
         }

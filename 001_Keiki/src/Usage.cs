@@ -3,7 +3,7 @@ using Keiki.Properties;
 using System.ComponentModel;
 using System.Text;
 using UsageContract;
-using UsageView;
+using static Keiki.UsageView;
 
 namespace Keiki
 {
