@@ -29,11 +29,19 @@ namespace Keiki
         public static void LoadLastLogLine()
         {
             var file = CurrentLogFile;
-            if (File.Exists(file))
+            try
             {
-                // The header counts as no line logged yet.
-                var lines = File.ReadAllLines(file);
-                lastfigures = lines.Length > 1 ? Figures(lines[lines.Length - 1]) : null;
+                if (File.Exists(file))
+                {
+                    // The header counts as no line logged yet.
+                    var lines = File.ReadAllLines(file);
+                    lastfigures = lines.Length > 1 ? Figures(lines[lines.Length - 1]) : null;
+                }
+            }
+            catch (IOException)
+            {
+                // A log held open elsewhere (a spreadsheet, say) must not stop the start; the
+                // next update is then logged even if its figures repeat.
             }
         }
 
@@ -48,6 +56,9 @@ namespace Keiki
             var line = string.Join(",", usage.CurrentDate.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
                 usage.TimeElapsed.ToString("0.0000", CultureInfo.InvariantCulture),
                 usage.PeakData, usage.PeakDownload, usage.PeakUpload, usage.OffPeakData, usage.OffPeakDownload, usage.OffPeakUpload);
+            // Read here too: the resources follow this thread's UI language.
+            var header = string.Join(",", Resources.LastUpdated, Resources.LogTimeElapsed, Resources.LogPeakTotal, Resources.LogPeakDownload,
+                Resources.LogPeakUpload, Resources.LogOffPeakTotal, Resources.LogOffPeakDownload, Resources.LogOffPeakUpload);
             var file = CurrentLogFile;
 
             Task.Factory.StartNew(() =>
@@ -61,8 +72,7 @@ namespace Keiki
                         Directory.CreateDirectory(App.LogDirectory);
                         if (!File.Exists(file))
                         {
-                            File.WriteAllText(file, string.Join(",", Resources.LastUpdated, Resources.LogTimeElapsed, Resources.LogPeakTotal, Resources.LogPeakDownload,
-                                Resources.LogPeakUpload, Resources.LogOffPeakTotal, Resources.LogOffPeakDownload, Resources.LogOffPeakUpload) + Environment.NewLine);
+                            File.WriteAllText(file, header + Environment.NewLine);
                         }
                         File.AppendAllText(file, line + Environment.NewLine);
                         lastfigures = Figures(line);

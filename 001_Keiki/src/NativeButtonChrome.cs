@@ -282,7 +282,7 @@ namespace Keiki
                     // Progress is elapsed milliseconds over transitiontime, scaled to 0..255 and
                     // capped at 255. For example, 125 ms into a 250 ms transition gives 255 * 0.5,
                     // which is about 127, so the old state still counts as the closest one.
-                    byte alpha = (byte)Math.Min(255, 255 * (transitionstopwatch.ElapsedMilliseconds / transitiontime));
+                    byte alpha = (byte)Math.Min(255, 255 * ((double)transitionstopwatch.ElapsedMilliseconds / transitiontime));
                     // The handlers start a new transition from closestState, not oldState, so an
                     // interrupted fade begins from whichever image is showing more. An alpha below
                     // 128 means the old image still dominates.

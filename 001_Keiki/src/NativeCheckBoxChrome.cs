@@ -358,7 +358,7 @@ namespace Keiki
                 {
                     // Alpha is clamped at 255, so once the duration has passed the blend shows
                     // only the target state.
-                    byte alpha = (byte)Math.Min(255, 255 * (transitionstopwatch.ElapsedMilliseconds / transitiontime));
+                    byte alpha = (byte)Math.Min(255, 255 * ((double)transitionstopwatch.ElapsedMilliseconds / transitiontime));
                     // The state closer to the visible blend switches at the halfway point, alpha
                     // 128.
                     closestState = alpha < 128 ? oldState : currentState;

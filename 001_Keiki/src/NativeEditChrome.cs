@@ -281,7 +281,7 @@ namespace Keiki
 				// Fraction of the transition elapsed, scaled to 0..255 and clamped so that a late
 				// timer tick cannot wrap the byte. For example, 75 ms into a 150 ms transition
 				// gives alpha 127.
-				byte alpha = (byte)Math.Min(255, (255.0 * (transitionstopwatch.ElapsedMilliseconds / transitiontime)));
+				byte alpha = (byte)Math.Min(255, (255.0 * ((double)transitionstopwatch.ElapsedMilliseconds / transitiontime)));
 				// The state the fade is visually nearest to is recorded, so that a new change
 				// starting mid-fade begins from whichever image currently dominates rather than
 				// jumping back.
