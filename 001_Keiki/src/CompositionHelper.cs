@@ -15,6 +15,11 @@ namespace Keiki
     /// </summary>
     public class CompositionHelper
     {
+        /// <summary>
+        /// The metadata every plug-in exports, each a string array in the order UsageRetriever takes.
+        /// </summary>
+        private static readonly string[] MetadataKeys = { "Languages", "Name", "Description", "Author", "AuthorURL" };
+
         private readonly List<KeyValuePair<Assembly, Lazy<IUsageRetriever, IDictionary<string, object>>>> exports =
             new List<KeyValuePair<Assembly, Lazy<IUsageRetriever, IDictionary<string, object>>>>();
 
@@ -48,14 +53,13 @@ namespace Keiki
             {
                 var metadata = export.Value.Metadata;
                 var texts = new string[5][];
-                var keys = new[] { "Languages", "Name", "Description", "Author", "AuthorURL" };
                 var valid = export.Key.GetCustomAttributes(typeof(GuidAttribute), false).Length > 0;
 
                 // Every text array needs an entry for each language the plug-in lists.
-                for (int i = 0; i < keys.Length && valid; i++)
+                for (int i = 0; i < MetadataKeys.Length && valid; i++)
                 {
                     object value;
-                    texts[i] = metadata.TryGetValue(keys[i], out value) ? value as string[] : null;
+                    texts[i] = metadata.TryGetValue(MetadataKeys[i], out value) ? value as string[] : null;
                     valid = texts[i] != null && texts[i].Length >= texts[0].Length && texts[0].Length > 0 && Array.IndexOf(texts[0], null) < 0;
                 }
 
