@@ -57,6 +57,8 @@ namespace Keiki
 				return null;
 			};
 
+			WindowsVersion = Compatibility.CurrentWindowsVersion;
+
 			var pluginsvalid = true;
 
 			try
@@ -92,8 +94,6 @@ namespace Keiki
 			SettingsFile = Path.Combine(SettingsDirectory, "Settings.xml");
 			
 			LogDirectory = Path.Combine(SettingsDirectory, "Logs");
-			
-			WindowsVersion = Compatibility.CurrentWindowsVersion;
 
 			LoginURL = "https://idp.optusnet.com.au/idp/optus/Authn/Service/ISP";
 

@@ -255,12 +255,12 @@ namespace Keiki
         {
             transitiontimer.Stop();
             updatetimer.Stop();
+            DeleteDC(mdc);
+            DeleteDC(mdcTemp);
             foreach (var hbitmap in hbitmaps ?? new IntPtr[0]) if (hbitmap != IntPtr.Zero) DeleteObject(hbitmap);
             foreach (var memsection in memsections ?? new IntPtr[0]) if (memsection != IntPtr.Zero) CloseHandle(memsection);
             if (transitionHbitmap != IntPtr.Zero) DeleteObject(transitionHbitmap);
             if (transitionMemsection != IntPtr.Zero) CloseHandle(transitionMemsection);
-            DeleteDC(mdc);
-            DeleteDC(mdcTemp);
             hbitmaps = memsections = null;
             transitionHbitmap = transitionMemsection = mdc = mdcTemp = IntPtr.Zero;
         }

@@ -221,8 +221,7 @@ namespace Keiki
         }
         else
         {
-          // ElapsedMilliseconds and transitiontime are both integral here, so the division
-          // truncates and alpha stays 0 until the full duration has passed, then jumps to 255.
+          // Divided as a double, so alpha rises with the share of the transition time elapsed.
           byte alpha = (byte)Math.Min(255, 255.0 * ((double)transitionstopwatch.ElapsedMilliseconds / transitiontime));
           // closestState records whichever end of the fade is more visible, so a state change in
           // mid-fade starts the next fade from what the user is seeing.

@@ -90,7 +90,7 @@ namespace Keiki
         {
             get
             {
-                return App.UsageData.PlanNameLabel;
+                return App.UsageData.PlanName;
             }
         }
 

@@ -86,6 +86,7 @@ namespace Keiki
         {
             // NotifyIcon keeps its message window and icon ID private.
             var window = (NativeWindow)typeof(NotifyIcon).GetField("window", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(notifyIcon);
+            if (window == null) return Rect.Empty;
             var id = (int)typeof(NotifyIcon).GetField("id", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(notifyIcon);
             var identifier = new NOTIFYICONIDENTIFIER { cbSize = Marshal.SizeOf(typeof(NOTIFYICONIDENTIFIER)), hWnd = window.Handle, uID = (uint)id };
             NativeMethods.RECT rect;

@@ -9,7 +9,7 @@ namespace Keiki.Properties {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class Resources {
+    public class Resources {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
@@ -23,7 +23,7 @@ namespace Keiki.Properties {
         ///   Returns the cached ResourceManager instance used by this class.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Resources.ResourceManager ResourceManager {
+        public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
                     global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Keiki.Properties.Resources", typeof(Resources).Assembly);
@@ -38,7 +38,7 @@ namespace Keiki.Properties {
         ///   resource lookups using this strongly typed resource class.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Globalization.CultureInfo Culture {
+        public static global::System.Globalization.CultureInfo Culture {
             get {
                 return resourceCulture;
             }
@@ -47,937 +47,937 @@ namespace Keiki.Properties {
             }
         }
         
-        internal static string AboutWindowBuildDateLabel {
+        public static string AboutWindowBuildDateLabel {
             get {
                 return ResourceManager.GetString("AboutWindowBuildDateLabel", resourceCulture);
             }
         }
         
-        internal static string AboutWindowCaption {
+        public static string AboutWindowCaption {
             get {
                 return ResourceManager.GetString("AboutWindowCaption", resourceCulture);
             }
         }
         
-        internal static string AboutWindowCopyright {
+        public static string AboutWindowCopyright {
             get {
                 return ResourceManager.GetString("AboutWindowCopyright", resourceCulture);
             }
         }
         
-        internal static string AboutWindowVersionLabel {
+        public static string AboutWindowVersionLabel {
             get {
                 return ResourceManager.GetString("AboutWindowVersionLabel", resourceCulture);
             }
         }
         
-        internal static string AlreadyRunningDialogInstruction {
+        public static string AlreadyRunningDialogInstruction {
             get {
                 return ResourceManager.GetString("AlreadyRunningDialogInstruction", resourceCulture);
             }
         }
         
-        internal static string AlreadyRunningDialogText {
+        public static string AlreadyRunningDialogText {
             get {
                 return ResourceManager.GetString("AlreadyRunningDialogText", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateBalloonTipText {
+        public static string ApplicationUpdateBalloonTipText {
             get {
                 return ResourceManager.GetString("ApplicationUpdateBalloonTipText", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateBalloonTipTitle {
+        public static string ApplicationUpdateBalloonTipTitle {
             get {
                 return ResourceManager.GetString("ApplicationUpdateBalloonTipTitle", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateDialogCancelButton {
+        public static string ApplicationUpdateDialogCancelButton {
             get {
                 return ResourceManager.GetString("ApplicationUpdateDialogCancelButton", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateDialogDetailsLabel {
+        public static string ApplicationUpdateDialogDetailsLabel {
             get {
                 return ResourceManager.GetString("ApplicationUpdateDialogDetailsLabel", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateDialogHideDetails {
+        public static string ApplicationUpdateDialogHideDetails {
             get {
                 return ResourceManager.GetString("ApplicationUpdateDialogHideDetails", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateDialogInstruction {
+        public static string ApplicationUpdateDialogInstruction {
             get {
                 return ResourceManager.GetString("ApplicationUpdateDialogInstruction", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateDialogOKButton {
+        public static string ApplicationUpdateDialogOKButton {
             get {
                 return ResourceManager.GetString("ApplicationUpdateDialogOKButton", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateDialogShowDetails {
+        public static string ApplicationUpdateDialogShowDetails {
             get {
                 return ResourceManager.GetString("ApplicationUpdateDialogShowDetails", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdateDialogText {
+        public static string ApplicationUpdateDialogText {
             get {
                 return ResourceManager.GetString("ApplicationUpdateDialogText", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdatesCheckForApplicationUpdatesCheckBox {
+        public static string ApplicationUpdatesCheckForApplicationUpdatesCheckBox {
             get {
                 return ResourceManager.GetString("ApplicationUpdatesCheckForApplicationUpdatesCheckBox", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdatesCurrentVersionLabel {
+        public static string ApplicationUpdatesCurrentVersionLabel {
             get {
                 return ResourceManager.GetString("ApplicationUpdatesCurrentVersionLabel", resourceCulture);
             }
         }
         
-        internal static string ApplicationUpdatesLatestVersionLabel {
+        public static string ApplicationUpdatesLatestVersionLabel {
             get {
                 return ResourceManager.GetString("ApplicationUpdatesLatestVersionLabel", resourceCulture);
             }
         }
         
-        internal static string AppUpdateButtonTooltip {
+        public static string AppUpdateButtonTooltip {
             get {
                 return ResourceManager.GetString("AppUpdateButtonTooltip", resourceCulture);
             }
         }
         
-        internal static string ChangeLogsDirectoryDialogTitle {
+        public static string ChangeLogsDirectoryDialogTitle {
             get {
                 return ResourceManager.GetString("ChangeLogsDirectoryDialogTitle", resourceCulture);
             }
         }
         
-        internal static string ClipboardLastUpdated {
+        public static string ClipboardLastUpdated {
             get {
                 return ResourceManager.GetString("ClipboardLastUpdated", resourceCulture);
             }
         }
         
-        internal static string ClipboardNoData {
+        public static string ClipboardNoData {
             get {
                 return ResourceManager.GetString("ClipboardNoData", resourceCulture);
             }
         }
         
-        internal static string ClipboardOffPeakDownload {
+        public static string ClipboardOffPeakDownload {
             get {
                 return ResourceManager.GetString("ClipboardOffPeakDownload", resourceCulture);
             }
         }
         
-        internal static string ClipboardOffPeakTarget {
+        public static string ClipboardOffPeakTarget {
             get {
                 return ResourceManager.GetString("ClipboardOffPeakTarget", resourceCulture);
             }
         }
         
-        internal static string ClipboardOffPeakTotal {
+        public static string ClipboardOffPeakTotal {
             get {
                 return ResourceManager.GetString("ClipboardOffPeakTotal", resourceCulture);
             }
         }
         
-        internal static string ClipboardOffPeakUpload {
+        public static string ClipboardOffPeakUpload {
             get {
                 return ResourceManager.GetString("ClipboardOffPeakUpload", resourceCulture);
             }
         }
         
-        internal static string ClipboardPeakDownload {
+        public static string ClipboardPeakDownload {
             get {
                 return ResourceManager.GetString("ClipboardPeakDownload", resourceCulture);
             }
         }
         
-        internal static string ClipboardPeakTarget {
+        public static string ClipboardPeakTarget {
             get {
                 return ResourceManager.GetString("ClipboardPeakTarget", resourceCulture);
             }
         }
         
-        internal static string ClipboardPeakTotal {
+        public static string ClipboardPeakTotal {
             get {
                 return ResourceManager.GetString("ClipboardPeakTotal", resourceCulture);
             }
         }
         
-        internal static string ClipboardPeakUpload {
+        public static string ClipboardPeakUpload {
             get {
                 return ResourceManager.GetString("ClipboardPeakUpload", resourceCulture);
             }
         }
         
-        internal static string ClipboardPeriodEndDate {
+        public static string ClipboardPeriodEndDate {
             get {
                 return ResourceManager.GetString("ClipboardPeriodEndDate", resourceCulture);
             }
         }
         
-        internal static string ClipboardPeriodStartDate {
+        public static string ClipboardPeriodStartDate {
             get {
                 return ResourceManager.GetString("ClipboardPeriodStartDate", resourceCulture);
             }
         }
         
-        internal static string ClipboardTimeElapsed {
+        public static string ClipboardTimeElapsed {
             get {
                 return ResourceManager.GetString("ClipboardTimeElapsed", resourceCulture);
             }
         }
         
-        internal static string ClipboardUsageDownload {
+        public static string ClipboardUsageDownload {
             get {
                 return ResourceManager.GetString("ClipboardUsageDownload", resourceCulture);
             }
         }
         
-        internal static string ClipboardUsageTarget {
+        public static string ClipboardUsageTarget {
             get {
                 return ResourceManager.GetString("ClipboardUsageTarget", resourceCulture);
             }
         }
         
-        internal static string ClipboardUsageTotal {
+        public static string ClipboardUsageTotal {
             get {
                 return ResourceManager.GetString("ClipboardUsageTotal", resourceCulture);
             }
         }
         
-        internal static string ClipboardUsageUpload {
+        public static string ClipboardUsageUpload {
             get {
                 return ResourceManager.GetString("ClipboardUsageUpload", resourceCulture);
             }
         }
         
-        internal static string ColourSettingsCustomColourRadioButton {
+        public static string ColourSettingsCustomColourRadioButton {
             get {
                 return ResourceManager.GetString("ColourSettingsCustomColourRadioButton", resourceCulture);
             }
         }
         
-        internal static string ColourSettingsDarkGradientToolTip {
+        public static string ColourSettingsDarkGradientToolTip {
             get {
                 return ResourceManager.GetString("ColourSettingsDarkGradientToolTip", resourceCulture);
             }
         }
         
-        internal static string ColourSettingsDefaultColourRadioButton {
+        public static string ColourSettingsDefaultColourRadioButton {
             get {
                 return ResourceManager.GetString("ColourSettingsDefaultColourRadioButton", resourceCulture);
             }
         }
         
-        internal static string ColourSettingsInvalidColourCodeError {
+        public static string ColourSettingsInvalidColourCodeError {
             get {
                 return ResourceManager.GetString("ColourSettingsInvalidColourCodeError", resourceCulture);
             }
         }
         
-        internal static string ColourSettingsInvalidColourCodeErrorToolTip {
+        public static string ColourSettingsInvalidColourCodeErrorToolTip {
             get {
                 return ResourceManager.GetString("ColourSettingsInvalidColourCodeErrorToolTip", resourceCulture);
             }
         }
         
-        internal static string ColourSettingsLightGradientToolTip {
+        public static string ColourSettingsLightGradientToolTip {
             get {
                 return ResourceManager.GetString("ColourSettingsLightGradientToolTip", resourceCulture);
             }
         }
         
-        internal static string ColourSettingsStartScreenColourRadioButton {
+        public static string ColourSettingsStartScreenColourRadioButton {
             get {
                 return ResourceManager.GetString("ColourSettingsStartScreenColourRadioButton", resourceCulture);
             }
         }
         
-        internal static string ColourSettingsWindowColourRadioButton {
+        public static string ColourSettingsWindowColourRadioButton {
             get {
                 return ResourceManager.GetString("ColourSettingsWindowColourRadioButton", resourceCulture);
             }
         }
         
-        internal static string DebugActiveButtonTooltip {
+        public static string DebugActiveButtonTooltip {
             get {
                 return ResourceManager.GetString("DebugActiveButtonTooltip", resourceCulture);
             }
         }
         
-        internal static string DebugDirectoryDoesNotExist {
+        public static string DebugDirectoryDoesNotExist {
             get {
                 return ResourceManager.GetString("DebugDirectoryDoesNotExist", resourceCulture);
             }
         }
         
-        internal static string DebugInactiveButtonTooltip {
+        public static string DebugInactiveButtonTooltip {
             get {
                 return ResourceManager.GetString("DebugInactiveButtonTooltip", resourceCulture);
             }
         }
         
-        internal static string ExitButtonTooltip {
+        public static string ExitButtonTooltip {
             get {
                 return ResourceManager.GetString("ExitButtonTooltip", resourceCulture);
             }
         }
         
-        internal static string ExitDialogExitButton {
+        public static string ExitDialogExitButton {
             get {
                 return ResourceManager.GetString("ExitDialogExitButton", resourceCulture);
             }
         }
         
-        internal static string ExitDialogHideWindowButton {
+        public static string ExitDialogHideWindowButton {
             get {
                 return ResourceManager.GetString("ExitDialogHideWindowButton", resourceCulture);
             }
         }
         
-        internal static string ExitDialogInstruction {
+        public static string ExitDialogInstruction {
             get {
                 return ResourceManager.GetString("ExitDialogInstruction", resourceCulture);
             }
         }
         
-        internal static string ExitDialogText {
+        public static string ExitDialogText {
             get {
                 return ResourceManager.GetString("ExitDialogText", resourceCulture);
             }
         }
         
-        internal static string ExitDialogTextLegacy {
+        public static string ExitDialogTextLegacy {
             get {
                 return ResourceManager.GetString("ExitDialogTextLegacy", resourceCulture);
             }
         }
         
-        internal static string KeikiHomepageLinkToolTip {
+        public static string KeikiHomepageLinkToolTip {
             get {
                 return ResourceManager.GetString("KeikiHomepageLinkToolTip", resourceCulture);
             }
         }
         
-        internal static string LastUpdated {
+        public static string LastUpdated {
             get {
                 return ResourceManager.GetString("LastUpdated", resourceCulture);
             }
         }
         
-        internal static string LogDirectoryDoesNotExist {
+        public static string LogDirectoryDoesNotExist {
             get {
                 return ResourceManager.GetString("LogDirectoryDoesNotExist", resourceCulture);
             }
         }
         
-        internal static string LogFileDoesNotExist {
+        public static string LogFileDoesNotExist {
             get {
                 return ResourceManager.GetString("LogFileDoesNotExist", resourceCulture);
             }
         }
         
-        internal static string LogOffPeakDownload {
+        public static string LogOffPeakDownload {
             get {
                 return ResourceManager.GetString("LogOffPeakDownload", resourceCulture);
             }
         }
         
-        internal static string LogOffPeakTotal {
+        public static string LogOffPeakTotal {
             get {
                 return ResourceManager.GetString("LogOffPeakTotal", resourceCulture);
             }
         }
         
-        internal static string LogOffPeakUpload {
+        public static string LogOffPeakUpload {
             get {
                 return ResourceManager.GetString("LogOffPeakUpload", resourceCulture);
             }
         }
         
-        internal static string LogPeakDownload {
+        public static string LogPeakDownload {
             get {
                 return ResourceManager.GetString("LogPeakDownload", resourceCulture);
             }
         }
         
-        internal static string LogPeakTotal {
+        public static string LogPeakTotal {
             get {
                 return ResourceManager.GetString("LogPeakTotal", resourceCulture);
             }
         }
         
-        internal static string LogPeakUpload {
+        public static string LogPeakUpload {
             get {
                 return ResourceManager.GetString("LogPeakUpload", resourceCulture);
             }
         }
         
-        internal static string LogTimeElapsed {
+        public static string LogTimeElapsed {
             get {
                 return ResourceManager.GetString("LogTimeElapsed", resourceCulture);
             }
         }
         
-        internal static string MBPerDay {
+        public static string MBPerDay {
             get {
                 return ResourceManager.GetString("MBPerDay", resourceCulture);
             }
         }
         
-        internal static string MenuAbout {
+        public static string MenuAbout {
             get {
                 return ResourceManager.GetString("MenuAbout", resourceCulture);
             }
         }
         
-        internal static string MenuCopyData {
+        public static string MenuCopyData {
             get {
                 return ResourceManager.GetString("MenuCopyData", resourceCulture);
             }
         }
         
-        internal static string MenuExit {
+        public static string MenuExit {
             get {
                 return ResourceManager.GetString("MenuExit", resourceCulture);
             }
         }
         
-        internal static string MenuOpen {
+        public static string MenuOpen {
             get {
                 return ResourceManager.GetString("MenuOpen", resourceCulture);
             }
         }
         
-        internal static string MenuOpenDebugDirectory {
+        public static string MenuOpenDebugDirectory {
             get {
                 return ResourceManager.GetString("MenuOpenDebugDirectory", resourceCulture);
             }
         }
         
-        internal static string MenuOpenLogDirectory {
+        public static string MenuOpenLogDirectory {
             get {
                 return ResourceManager.GetString("MenuOpenLogDirectory", resourceCulture);
             }
         }
         
-        internal static string MenuOpenLogFile {
+        public static string MenuOpenLogFile {
             get {
                 return ResourceManager.GetString("MenuOpenLogFile", resourceCulture);
             }
         }
         
-        internal static string MenuPinOpen {
+        public static string MenuPinOpen {
             get {
                 return ResourceManager.GetString("MenuPinOpen", resourceCulture);
             }
         }
         
-        internal static string MenuSettings {
+        public static string MenuSettings {
             get {
                 return ResourceManager.GetString("MenuSettings", resourceCulture);
             }
         }
         
-        internal static string MinutesBase {
+        public static string MinutesBase {
             get {
                 return ResourceManager.GetString("MinutesBase", resourceCulture);
             }
         }
         
-        internal static string MinutesPlural {
+        public static string MinutesPlural {
             get {
                 return ResourceManager.GetString("MinutesPlural", resourceCulture);
             }
         }
         
-        internal static string MinutesSingular {
+        public static string MinutesSingular {
             get {
                 return ResourceManager.GetString("MinutesSingular", resourceCulture);
             }
         }
         
-        internal static string NotApplicable {
+        public static string NotApplicable {
             get {
                 return ResourceManager.GetString("NotApplicable", resourceCulture);
             }
         }
         
-        internal static string NotifyIconToolTipElapsed {
+        public static string NotifyIconToolTipElapsed {
             get {
                 return ResourceManager.GetString("NotifyIconToolTipElapsed", resourceCulture);
             }
         }
         
-        internal static string NotifyIconToolTipOffPeak {
+        public static string NotifyIconToolTipOffPeak {
             get {
                 return ResourceManager.GetString("NotifyIconToolTipOffPeak", resourceCulture);
             }
         }
         
-        internal static string NotifyIconToolTipPeak {
+        public static string NotifyIconToolTipPeak {
             get {
                 return ResourceManager.GetString("NotifyIconToolTipPeak", resourceCulture);
             }
         }
         
-        internal static string NotifyIconToolTipUsage {
+        public static string NotifyIconToolTipUsage {
             get {
                 return ResourceManager.GetString("NotifyIconToolTipUsage", resourceCulture);
             }
         }
         
-        internal static string OffPeakDownload {
+        public static string OffPeakDownload {
             get {
                 return ResourceManager.GetString("OffPeakDownload", resourceCulture);
             }
         }
         
-        internal static string OffPeakTotal {
+        public static string OffPeakTotal {
             get {
                 return ResourceManager.GetString("OffPeakTotal", resourceCulture);
             }
         }
         
-        internal static string OffPeakUpload {
+        public static string OffPeakUpload {
             get {
                 return ResourceManager.GetString("OffPeakUpload", resourceCulture);
             }
         }
         
-        internal static string PeakDownload {
+        public static string PeakDownload {
             get {
                 return ResourceManager.GetString("PeakDownload", resourceCulture);
             }
         }
         
-        internal static string PeakTotal {
+        public static string PeakTotal {
             get {
                 return ResourceManager.GetString("PeakTotal", resourceCulture);
             }
         }
         
-        internal static string PeakUpload {
+        public static string PeakUpload {
             get {
                 return ResourceManager.GetString("PeakUpload", resourceCulture);
             }
         }
         
-        internal static string PinDownButtonTooltip {
+        public static string PinDownButtonTooltip {
             get {
                 return ResourceManager.GetString("PinDownButtonTooltip", resourceCulture);
             }
         }
         
-        internal static string PinUpButtonTooltip {
+        public static string PinUpButtonTooltip {
             get {
                 return ResourceManager.GetString("PinUpButtonTooltip", resourceCulture);
             }
         }
         
-        internal static string PlanLabel {
+        public static string PlanLabel {
             get {
                 return ResourceManager.GetString("PlanLabel", resourceCulture);
             }
         }
         
-        internal static string PlanUnknown {
+        public static string PlanUnknown {
             get {
                 return ResourceManager.GetString("PlanUnknown", resourceCulture);
             }
         }
         
-        internal static string PluginAboutTitle {
+        public static string PluginAboutTitle {
             get {
                 return ResourceManager.GetString("PluginAboutTitle", resourceCulture);
             }
         }
         
-        internal static string PluginAuthorHomepageLinkToolTip {
+        public static string PluginAuthorHomepageLinkToolTip {
             get {
                 return ResourceManager.GetString("PluginAuthorHomepageLinkToolTip", resourceCulture);
             }
         }
         
-        internal static string PluginAuthorLabel {
+        public static string PluginAuthorLabel {
             get {
                 return ResourceManager.GetString("PluginAuthorLabel", resourceCulture);
             }
         }
         
-        internal static string PluginButtonBlock {
+        public static string PluginButtonBlock {
             get {
                 return ResourceManager.GetString("PluginButtonBlock", resourceCulture);
             }
         }
         
-        internal static string PluginButtonUnblock {
+        public static string PluginButtonUnblock {
             get {
                 return ResourceManager.GetString("PluginButtonUnblock", resourceCulture);
             }
         }
         
-        internal static string PluginDetails {
+        public static string PluginDetails {
             get {
                 return ResourceManager.GetString("PluginDetails", resourceCulture);
             }
         }
         
-        internal static string PluginErrorInstruction {
+        public static string PluginErrorInstruction {
             get {
                 return ResourceManager.GetString("PluginErrorInstruction", resourceCulture);
             }
         }
         
-        internal static string PluginErrorText {
+        public static string PluginErrorText {
             get {
                 return ResourceManager.GetString("PluginErrorText", resourceCulture);
             }
         }
         
-        internal static string PluginFilenameUnknown {
+        public static string PluginFilenameUnknown {
             get {
                 return ResourceManager.GetString("PluginFilenameUnknown", resourceCulture);
             }
         }
         
-        internal static string PluginThirdPartyWarning {
+        public static string PluginThirdPartyWarning {
             get {
                 return ResourceManager.GetString("PluginThirdPartyWarning", resourceCulture);
             }
         }
         
-        internal static string PluginTrustedBadgeToolTip {
+        public static string PluginTrustedBadgeToolTip {
             get {
                 return ResourceManager.GetString("PluginTrustedBadgeToolTip", resourceCulture);
             }
         }
         
-        internal static string PluginUnblockDialogCancelButton {
+        public static string PluginUnblockDialogCancelButton {
             get {
                 return ResourceManager.GetString("PluginUnblockDialogCancelButton", resourceCulture);
             }
         }
         
-        internal static string PluginUnblockDialogInstruction {
+        public static string PluginUnblockDialogInstruction {
             get {
                 return ResourceManager.GetString("PluginUnblockDialogInstruction", resourceCulture);
             }
         }
         
-        internal static string PluginUnblockDialogOKButton {
+        public static string PluginUnblockDialogOKButton {
             get {
                 return ResourceManager.GetString("PluginUnblockDialogOKButton", resourceCulture);
             }
         }
         
-        internal static string PluginUnblockDialogText {
+        public static string PluginUnblockDialogText {
             get {
                 return ResourceManager.GetString("PluginUnblockDialogText", resourceCulture);
             }
         }
         
-        internal static string PluginUnblockWarningDialog {
+        public static string PluginUnblockWarningDialog {
             get {
                 return ResourceManager.GetString("PluginUnblockWarningDialog", resourceCulture);
             }
         }
         
-        internal static string PluginVersionLabel {
+        public static string PluginVersionLabel {
             get {
                 return ResourceManager.GetString("PluginVersionLabel", resourceCulture);
             }
         }
         
-        internal static string ProgramName {
+        public static string ProgramName {
             get {
                 return ResourceManager.GetString("ProgramName", resourceCulture);
             }
         }
         
-        internal static string RefreshButtonTooltip {
+        public static string RefreshButtonTooltip {
             get {
                 return ResourceManager.GetString("RefreshButtonTooltip", resourceCulture);
             }
         }
         
-        internal static string RemainingDays {
+        public static string RemainingDays {
             get {
                 return ResourceManager.GetString("RemainingDays", resourceCulture);
             }
         }
         
-        internal static string RestartDialogCancelButton {
+        public static string RestartDialogCancelButton {
             get {
                 return ResourceManager.GetString("RestartDialogCancelButton", resourceCulture);
             }
         }
         
-        internal static string RestartDialogInstruction {
+        public static string RestartDialogInstruction {
             get {
                 return ResourceManager.GetString("RestartDialogInstruction", resourceCulture);
             }
         }
         
-        internal static string RestartDialogOKButton {
+        public static string RestartDialogOKButton {
             get {
                 return ResourceManager.GetString("RestartDialogOKButton", resourceCulture);
             }
         }
         
-        internal static string RestartDialogRestartLaterConfirmation {
+        public static string RestartDialogRestartLaterConfirmation {
             get {
                 return ResourceManager.GetString("RestartDialogRestartLaterConfirmation", resourceCulture);
             }
         }
         
-        internal static string RestartDialogText {
+        public static string RestartDialogText {
             get {
                 return ResourceManager.GetString("RestartDialogText", resourceCulture);
             }
         }
         
-        internal static string SecondsRemainingTooltip {
+        public static string SecondsRemainingTooltip {
             get {
                 return ResourceManager.GetString("SecondsRemainingTooltip", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowAboutVersionToolTip {
+        public static string SettingsWindowAboutVersionToolTip {
             get {
                 return ResourceManager.GetString("SettingsWindowAboutVersionToolTip", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowApplicationColourGroupBoxHeader {
+        public static string SettingsWindowApplicationColourGroupBoxHeader {
             get {
                 return ResourceManager.GetString("SettingsWindowApplicationColourGroupBoxHeader", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowApplicationUpdatesGroupBoxHeader {
+        public static string SettingsWindowApplicationUpdatesGroupBoxHeader {
             get {
                 return ResourceManager.GetString("SettingsWindowApplicationUpdatesGroupBoxHeader", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowApplyButton {
+        public static string SettingsWindowApplyButton {
             get {
                 return ResourceManager.GetString("SettingsWindowApplyButton", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowCancelButton {
+        public static string SettingsWindowCancelButton {
             get {
                 return ResourceManager.GetString("SettingsWindowCancelButton", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowCaption {
+        public static string SettingsWindowCaption {
             get {
                 return ResourceManager.GetString("SettingsWindowCaption", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowChangeLogsDirectoryButton {
+        public static string SettingsWindowChangeLogsDirectoryButton {
             get {
                 return ResourceManager.GetString("SettingsWindowChangeLogsDirectoryButton", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowConnectionGroupBoxHeader {
+        public static string SettingsWindowConnectionGroupBoxHeader {
             get {
                 return ResourceManager.GetString("SettingsWindowConnectionGroupBoxHeader", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowDisplayGroupBoxHeader {
+        public static string SettingsWindowDisplayGroupBoxHeader {
             get {
                 return ResourceManager.GetString("SettingsWindowDisplayGroupBoxHeader", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowDisplayLogoCheckBox {
+        public static string SettingsWindowDisplayLogoCheckBox {
             get {
                 return ResourceManager.GetString("SettingsWindowDisplayLogoCheckBox", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowDisplayTargetsCheckBox {
+        public static string SettingsWindowDisplayTargetsCheckBox {
             get {
                 return ResourceManager.GetString("SettingsWindowDisplayTargetsCheckBox", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowEnableLoggingCheckBox {
+        public static string SettingsWindowEnableLoggingCheckBox {
             get {
                 return ResourceManager.GetString("SettingsWindowEnableLoggingCheckBox", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowISPLabel {
+        public static string SettingsWindowISPLabel {
             get {
                 return ResourceManager.GetString("SettingsWindowISPLabel", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowLanguageDefault {
+        public static string SettingsWindowLanguageDefault {
             get {
                 return ResourceManager.GetString("SettingsWindowLanguageDefault", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowLanguageLabel {
+        public static string SettingsWindowLanguageLabel {
             get {
                 return ResourceManager.GetString("SettingsWindowLanguageLabel", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowLogDirectoryLabel {
+        public static string SettingsWindowLogDirectoryLabel {
             get {
                 return ResourceManager.GetString("SettingsWindowLogDirectoryLabel", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowLoggingGroupBoxHeader {
+        public static string SettingsWindowLoggingGroupBoxHeader {
             get {
                 return ResourceManager.GetString("SettingsWindowLoggingGroupBoxHeader", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowOKButton {
+        public static string SettingsWindowOKButton {
             get {
                 return ResourceManager.GetString("SettingsWindowOKButton", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowOpenLogDirectoryButton {
+        public static string SettingsWindowOpenLogDirectoryButton {
             get {
                 return ResourceManager.GetString("SettingsWindowOpenLogDirectoryButton", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowOpenLogFileButton {
+        public static string SettingsWindowOpenLogFileButton {
             get {
                 return ResourceManager.GetString("SettingsWindowOpenLogFileButton", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowPasswordLabel {
+        public static string SettingsWindowPasswordLabel {
             get {
                 return ResourceManager.GetString("SettingsWindowPasswordLabel", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowRunAtStartupLabel {
+        public static string SettingsWindowRunAtStartupLabel {
             get {
                 return ResourceManager.GetString("SettingsWindowRunAtStartupLabel", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowUpdateAvailableToolTip {
+        public static string SettingsWindowUpdateAvailableToolTip {
             get {
                 return ResourceManager.GetString("SettingsWindowUpdateAvailableToolTip", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowUpdateFrequencyBase {
+        public static string SettingsWindowUpdateFrequencyBase {
             get {
                 return ResourceManager.GetString("SettingsWindowUpdateFrequencyBase", resourceCulture);
             }
         }
         
-        internal static string SettingsWindowUsernameLabel {
+        public static string SettingsWindowUsernameLabel {
             get {
                 return ResourceManager.GetString("SettingsWindowUsernameLabel", resourceCulture);
             }
         }
         
-        internal static string StopButtonTooltip {
+        public static string StopButtonTooltip {
             get {
                 return ResourceManager.GetString("StopButtonTooltip", resourceCulture);
             }
         }
         
-        internal static string TargetOffPeak {
+        public static string TargetOffPeak {
             get {
                 return ResourceManager.GetString("TargetOffPeak", resourceCulture);
             }
         }
         
-        internal static string TargetPeak {
+        public static string TargetPeak {
             get {
                 return ResourceManager.GetString("TargetPeak", resourceCulture);
             }
         }
         
-        internal static string TargetUsage {
+        public static string TargetUsage {
             get {
                 return ResourceManager.GetString("TargetUsage", resourceCulture);
             }
         }
         
-        internal static string TimeElapsed {
+        public static string TimeElapsed {
             get {
                 return ResourceManager.GetString("TimeElapsed", resourceCulture);
             }
         }
         
-        internal static string UsageDownload {
+        public static string UsageDownload {
             get {
                 return ResourceManager.GetString("UsageDownload", resourceCulture);
             }
         }
         
-        internal static string UsagePeriodLabel {
+        public static string UsagePeriodLabel {
             get {
                 return ResourceManager.GetString("UsagePeriodLabel", resourceCulture);
             }
         }
         
-        internal static string UsageTotal {
+        public static string UsageTotal {
             get {
                 return ResourceManager.GetString("UsageTotal", resourceCulture);
             }
         }
         
-        internal static string UsageUpload {
+        public static string UsageUpload {
             get {
                 return ResourceManager.GetString("UsageUpload", resourceCulture);
             }
         }
         
-        internal static string WelcomeDialogContinueButton {
+        public static string WelcomeDialogContinueButton {
             get {
                 return ResourceManager.GetString("WelcomeDialogContinueButton", resourceCulture);
             }
         }
         
-        internal static string WelcomeDialogInstruction {
+        public static string WelcomeDialogInstruction {
             get {
                 return ResourceManager.GetString("WelcomeDialogInstruction", resourceCulture);
             }
         }
         
-        internal static string WelcomeDialogText {
+        public static string WelcomeDialogText {
             get {
                 return ResourceManager.GetString("WelcomeDialogText", resourceCulture);
             }
