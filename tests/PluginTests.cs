@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
@@ -47,9 +48,13 @@ namespace Keiki.Tests
             return TimeZoneInfo.ConvertTimeFromUtc(utc, data.TimeZone);
         }
 
-        [Fact]
-        public void OptusParsesPlanPeriodAndFigures()
+        [Theory]
+        [InlineData("en-AU")]
+        [InlineData("de-DE")]
+        public void OptusParsesPlanPeriodAndFigures(string culture)
         {
+            // The page's amounts have a decimal point whatever the machine's culture.
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
             UsageData data = Retrieve(Optus, Page(Optus));
 
             Assert.Null(data.UpdateException);

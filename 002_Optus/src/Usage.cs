@@ -140,7 +140,7 @@ namespace Optus
                     double[] usageAmounts = new double[components.Length - 2];
                     for (int i = 0; i < usageAmounts.Length; i++)
                     {
-                        if (!double.TryParse(components[i + 2], out usageAmounts[i]))
+                        if (!double.TryParse(components[i + 2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out usageAmounts[i]))
                         {
                             throw new Exception(string.Format("Usage data was not in the expected form. Item {0} failed to be parsed as an integer or double. Input was {1}. Raw data: {2}", i + 2, components[i + 2], usagePageText));
                         }
@@ -234,9 +234,10 @@ namespace Optus
                 // ContentLength must be set before GetRequestStream is called.
                 request.ContentLength = byteArray.Length;
 
-                Stream dataStream = request.GetRequestStream();
-                dataStream.Write(byteArray, 0, byteArray.Length);
-                dataStream.Close();
+                using (Stream dataStream = request.GetRequestStream())
+                {
+                    dataStream.Write(byteArray, 0, byteArray.Length);
+                }
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 // The login response body is not needed. Only the cookies it set matter.
@@ -249,14 +250,16 @@ namespace Optus
                 request.Method = "GET";
                 request.Timeout = 60000;
 
-                response = (HttpWebResponse)request.GetResponse();
-
-                //Save the contents
-                token.Token.ThrowIfCancellationRequested();
-                StreamReader reader = new StreamReader(response.GetResponseStream());
-                string responseString = reader.ReadToEnd();
-                reader.Close();
-                response.Close();
+                string responseString;
+                using (response = (HttpWebResponse)request.GetResponse())
+                {
+                    //Save the contents
+                    token.Token.ThrowIfCancellationRequested();
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                    {
+                        responseString = reader.ReadToEnd();
+                    }
+                }
 
                 token.Token.ThrowIfCancellationRequested();
                 return responseString;

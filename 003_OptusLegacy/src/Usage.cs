@@ -107,6 +107,7 @@ namespace OptusLegacy
                         if (zeroIfNotFundFlags[searchIndex] && (startIndex - startSearchStrings[searchIndex].Length == -1 || endIndex == -1))
                         {
                             allFound[searchIndex] = "0";
+                            continue;
                         }
                         else
                         {
@@ -115,7 +116,7 @@ namespace OptusLegacy
 
                         // The next search starts just before this item's end. Identical start
                         // markers therefore pick up the following occurrence rather than the same
-                        // one again.
+                        // one again. A missing optional item leaves it unchanged.
                         previousEndIndex = endIndex - 1;
                     }
 
@@ -126,7 +127,7 @@ namespace OptusLegacy
 
                     for (int j = 0; j < processedData.Length; j++)
                     {
-                        if (!double.TryParse(allFound[j + 3], out processedData[j]))
+                        if (!double.TryParse(allFound[j + 3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out processedData[j]))
                         {
                             throw new Exception(String.Format("Usage data was not in the expected form. Item {0} failed to be parsed as an integer or double. Input was {1}. Raw data: {2}", j+3, allFound[j+3], responseFromServer));
                         }
@@ -224,9 +225,10 @@ namespace OptusLegacy
                 headerGrabber.ContentType = "application/x-www-form-urlencoded";
                 headerGrabber.AllowAutoRedirect = true;
                 headerGrabber.ContentLength = (long)stringBuffer.Length;
-                Stream streamWriter = headerGrabber.GetRequestStream();
-                streamWriter.Write(stringBuffer, 0, stringBuffer.Length);
-                streamWriter.Close();
+                using (Stream streamWriter = headerGrabber.GetRequestStream())
+                {
+                    streamWriter.Write(stringBuffer, 0, stringBuffer.Length);
+                }
 
                 // The sign-in response body is not used. Only the cookies it leaves in
                 // accountCookies matter.
@@ -240,18 +242,17 @@ namespace OptusLegacy
                 postData.Method = "GET";
                 postData.Timeout = 60000;
 
-                HttpWebResponse webResponse = (HttpWebResponse)postData.GetResponse();
+                string pageText;
+                using (HttpWebResponse webResponse = (HttpWebResponse)postData.GetResponse())
+                {
+                    token.Token.ThrowIfCancellationRequested();
 
-                token.Token.ThrowIfCancellationRequested();
-
-                // Now read the response into a StreamReader
-                StreamReader sRead = new StreamReader(webResponse.GetResponseStream());
-
-                string pageText = sRead.ReadToEnd();
-
-                sRead.Close();  // Should close stream so another request can be made
-
-                webResponse.Close();
+                    // Now read the response into a StreamReader
+                    using (StreamReader sRead = new StreamReader(webResponse.GetResponseStream()))
+                    {
+                        pageText = sRead.ReadToEnd();
+                    }  // Closed so another request can be made
+                }
 
                 token.Token.ThrowIfCancellationRequested();
 
