@@ -17,10 +17,10 @@ namespace Keiki
         {
             try
             {
-                var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\DWM");
                 // The DWORD comes back as int, and casting through int keeps the bits. A missing
                 // value falls back to the title bar colour; any error gives 0.
-                return key.GetValue("ColorizationColor") == null ? GetTitleBarColour() : (uint)(int)key.GetValue("ColorizationColor");
+                using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\DWM"))
+                    return key.GetValue("ColorizationColor") == null ? GetTitleBarColour() : (uint)(int)key.GetValue("ColorizationColor");
             }
             catch
             {

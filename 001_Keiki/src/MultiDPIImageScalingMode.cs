@@ -21,6 +21,8 @@ namespace Keiki
         #region Interop
         [DllImport("user32.dll")]
         private static extern IntPtr GetDC(IntPtr hWnd);
+        [DllImport("user32.dll")]
+        private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
         [DllImport("gdi32.dll")]
         private static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
         #endregion
@@ -68,8 +70,10 @@ namespace Keiki
         static MultiDPIImageScalingMode()
         {
             // Screen DPI is read once per process, so later DPI changes are not seen.
-            DPIX = GetDeviceCaps(GetDC(IntPtr.Zero), LOGPIXELSX);
-            DPIY = GetDeviceCaps(GetDC(IntPtr.Zero), LOGPIXELSY);
+            IntPtr screen = GetDC(IntPtr.Zero);
+            DPIX = GetDeviceCaps(screen, LOGPIXELSX);
+            DPIY = GetDeviceCaps(screen, LOGPIXELSY);
+            ReleaseDC(IntPtr.Zero, screen);
             DPI = GetDPI(DPIX, DPIY);
         }
 

@@ -23,6 +23,9 @@ namespace Keiki
         [DllImport("user32.dll")]
         private static extern IntPtr GetDC(IntPtr hWnd);
 
+        [DllImport("user32.dll")]
+        private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
         [DllImport("gdi32.dll")]
         private static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
 
@@ -44,8 +47,10 @@ namespace Keiki
         {
             // The screen DPI is read once per process from the desktop device context, so later
             // DPI changes are not picked up.
-            DPIX = GetDeviceCaps(GetDC(IntPtr.Zero), LOGPIXELSX);
-            DPIY = GetDeviceCaps(GetDC(IntPtr.Zero), LOGPIXELSY);
+            IntPtr screen = GetDC(IntPtr.Zero);
+            DPIX = GetDeviceCaps(screen, LOGPIXELSX);
+            DPIY = GetDeviceCaps(screen, LOGPIXELSY);
+            ReleaseDC(IntPtr.Zero, screen);
             // The larger of the two axes is used, so a frame is never picked that is too small on
             // either axis.
             DPI = GetDPI(DPIX, DPIY);

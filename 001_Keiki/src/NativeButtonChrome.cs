@@ -428,7 +428,8 @@ namespace Keiki
                         else
                         {
                             chrome.oldState = chrome.closestState;
-                            chrome.currentState = PUSHBUTTONSTATES.PBS_NORMAL;
+                            // Released under the pointer, the button keeps its hot look.
+                            chrome.currentState = chrome.RenderMouseOver ? PUSHBUTTONSTATES.PBS_HOT : PUSHBUTTONSTATES.PBS_NORMAL;
                             chrome.dodefaultedanimation = false;
                             chrome.transitiontimer.Stop();
                             chrome.transitiontime = transitionDurations[(int)chrome.oldState, (int)chrome.currentState];
@@ -462,8 +463,10 @@ namespace Keiki
                 else
                 {
                     chrome.oldState = chrome.closestState;
-                    chrome.currentState = PUSHBUTTONSTATES.PBS_NORMAL;
-                    chrome.dodefaultedanimation = false;
+                    // Re-enabled, the button goes to the look its other states call for, as in
+                    // the constructor; a default button's pulse follows the fade.
+                    chrome.currentState = chrome.RenderMouseOver ? PUSHBUTTONSTATES.PBS_HOT : chrome.RenderDefaulted ? PUSHBUTTONSTATES.PBS_DEFAULTED : PUSHBUTTONSTATES.PBS_NORMAL;
+                    chrome.dodefaultedanimation = chrome.currentState == PUSHBUTTONSTATES.PBS_DEFAULTED;
                     chrome.transitiontimer.Stop();
                     chrome.transitiontime = transitionDurations[(int)chrome.oldState, (int)chrome.currentState];
                     chrome.transitiontimer.Start();
@@ -636,8 +639,8 @@ namespace Keiki
                 {
                     _Left = 0,
                     _Top = 0,
-                    _Right = (int)Math.Ceiling(width * DPIratio),
-                    _Bottom = (int)Math.Ceiling(height * DPIratio)
+                    _Right = (int)Math.Min(int.MaxValue, Math.Ceiling(width * DPIratio)),
+                    _Bottom = (int)Math.Min(int.MaxValue, Math.Ceiling(height * DPIratio))
                 };
                 RECT contentRect;
                 GetThemeBackgroundContentRect(hTheme, new IntPtr(0), (int)BP_PUSHBUTTON, 1, ref boundingRECT, out contentRect);
@@ -716,6 +719,7 @@ namespace Keiki
             IntPtr ppvbits;
 
             //cleanup old resources
+            DeselectBitmaps();
             if (hbitmaps != null)
             {
                 for (int i = 0; i < hbitmaps.Length; i++)

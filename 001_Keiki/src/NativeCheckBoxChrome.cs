@@ -559,6 +559,7 @@ namespace Keiki
             IntPtr tmpbits;
 
             // Delete the old bitmaps.
+            DeselectBitmaps();
             if (hbitmaps != null)
                 for (int i = 0; i < hbitmaps.Length; i++)
                     if (hbitmaps[i] != IntPtr.Zero)

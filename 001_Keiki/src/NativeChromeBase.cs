@@ -114,6 +114,7 @@ namespace Keiki
         private const int TMT_TEXTCOLOR = 3803;
         private const int LOGPIXELSX = 88;
         private const int LOGPIXELSY = 90;
+        private const uint OBJ_BITMAP = 7;
         #endregion
 
         #region Shared state
@@ -142,6 +143,7 @@ namespace Keiki
 
         #region Instance state
         protected IntPtr mdc, mdcTemp;
+        private IntPtr defaultBitmap;
         protected BitmapSource[] images;
         protected IntPtr[] hbitmaps, memsections;
         protected IntPtr transitionHbitmap, transitionMemsection;
@@ -158,6 +160,8 @@ namespace Keiki
         {
             mdc = CreateCompatibleDC(hdc);
             mdcTemp = CreateCompatibleDC(hdc);
+            // The 1x1 stock bitmap that every new memory DC holds.
+            defaultBitmap = GetCurrentObject(mdc, OBJ_BITMAP);
 
             // One frame every 33 ms until the transition time has passed; the last one draws the
             // target state. Chromes with more to do at the end put their own timer here.
@@ -237,6 +241,16 @@ namespace Keiki
                     chromes.RemoveAll(reference => reference.Target == chrome);
                 }
             }
+        }
+
+        /// <summary>
+        /// Selects the stock bitmap back into both memory DCs: GDI does not delete a bitmap that
+        /// is still selected into a DC, so the chromes call this before freeing their bitmaps.
+        /// </summary>
+        protected void DeselectBitmaps()
+        {
+            SelectObject(mdc, defaultBitmap);
+            SelectObject(mdcTemp, defaultBitmap);
         }
 
         private static List<NativeChromeBase> LiveChromes()
@@ -322,6 +336,9 @@ namespace Keiki
 
         [DllImport("gdi32.dll")]
         protected static extern IntPtr SelectObject(IntPtr hdc, IntPtr hgdiobj);
+
+        [DllImport("gdi32.dll")]
+        private static extern IntPtr GetCurrentObject(IntPtr hdc, uint uObjectType);
 
         [DllImport("gdi32.dll")]
         protected static extern bool DeleteObject(IntPtr hObject);

@@ -26,9 +26,10 @@ namespace Keiki
 
         private IntPtr WndProc(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            // Messages are acted on only while the window is loaded and visible; otherwise they
-            // pass through untouched and IsDestroyed is left as it is.
-            if (IsLoaded && Visibility == Visibility.Visible)
+            // Messages are acted on only while the window is loaded and visible, except the
+            // destroy message, which also comes to a window closed while hidden; others pass
+            // through untouched.
+            if ((IsLoaded && Visibility == Visibility.Visible) || msg == WM_DESTROY)
             {
                 switch (msg)
                 {

@@ -281,6 +281,14 @@ namespace Keiki
         protected static uint[,] transitionDurationsDropDownButton;
 
         /// <summary>
+        /// The duration table of the part this chrome draws.
+        /// </summary>
+        private uint[,] TransitionDurations
+        {
+            get { return Part == Parts.DropDownArrow ? transitionDurationsDropDownButton : transitionDurationsBorder; }
+        }
+
+        /// <summary>
         /// This builds the frame in transitionHbitmap. The target state is copied first at full
         /// opacity, then the old state is blended over it at 255 - alpha. At alpha 0 only the old
         /// state shows, and at 255 only the new one.
@@ -367,7 +375,7 @@ namespace Keiki
                             chrome.currentState = chrome.HasMultipleStates ?
                             COMBOBOXSTYLESTATES.CBXS_HOT : COMBOBOXSTYLESTATES.CBXS_NORMAL;
                             chrome.transitiontimer.Stop();
-                            chrome.transitiontime = transitionDurationsBorder[(int)chrome.oldState, (int)chrome.currentState];
+                            chrome.transitiontime = chrome.TransitionDurations[(int)chrome.oldState, (int)chrome.currentState];
                             chrome.transitiontimer.Start();
                             chrome.transitionstopwatch.Restart();
                         }
@@ -376,7 +384,7 @@ namespace Keiki
                             chrome.oldState = chrome.closestState;
                             chrome.currentState = COMBOBOXSTYLESTATES.CBXS_NORMAL;
                             chrome.transitiontimer.Stop();
-                            chrome.transitiontime = transitionDurationsBorder[(int)chrome.oldState, (int)chrome.currentState];
+                            chrome.transitiontime = chrome.TransitionDurations[(int)chrome.oldState, (int)chrome.currentState];
                             chrome.transitiontimer.Start();
                             chrome.transitionstopwatch.Restart();
                         }
@@ -398,7 +406,7 @@ namespace Keiki
                         chrome.currentState = chrome.HasMultipleStates ?
                         COMBOBOXSTYLESTATES.CBXS_PRESSED : COMBOBOXSTYLESTATES.CBXS_NORMAL;
                         chrome.transitiontimer.Stop();
-                        chrome.transitiontime = transitionDurationsBorder[(int)chrome.oldState, (int)chrome.currentState];
+                        chrome.transitiontime = chrome.TransitionDurations[(int)chrome.oldState, (int)chrome.currentState];
                         chrome.transitiontimer.Start();
                         chrome.transitionstopwatch.Restart();
                     }
@@ -407,7 +415,7 @@ namespace Keiki
                         chrome.oldState = chrome.closestState;
                         chrome.currentState = COMBOBOXSTYLESTATES.CBXS_NORMAL;
                         chrome.transitiontimer.Stop();
-                        chrome.transitiontime = transitionDurationsBorder[(int)chrome.oldState, (int)chrome.currentState];
+                        chrome.transitiontime = chrome.TransitionDurations[(int)chrome.oldState, (int)chrome.currentState];
                         chrome.transitiontimer.Start();
                         chrome.transitionstopwatch.Restart();
                     }
@@ -425,7 +433,7 @@ namespace Keiki
                     chrome.oldState = chrome.closestState;
                     chrome.currentState = COMBOBOXSTYLESTATES.CBXS_DISABLED;
                     chrome.transitiontimer.Stop();
-                    chrome.transitiontime = transitionDurationsBorder[(int)chrome.oldState, (int)chrome.currentState];
+                    chrome.transitiontime = chrome.TransitionDurations[(int)chrome.oldState, (int)chrome.currentState];
                     chrome.transitiontimer.Start();
                     chrome.transitionstopwatch.Restart();
                 }
@@ -434,7 +442,7 @@ namespace Keiki
                     chrome.oldState = chrome.closestState;
                     chrome.currentState = COMBOBOXSTYLESTATES.CBXS_NORMAL;
                     chrome.transitiontimer.Stop();
-                    chrome.transitiontime = transitionDurationsBorder[(int)chrome.oldState, (int)chrome.currentState];
+                    chrome.transitiontime = chrome.TransitionDurations[(int)chrome.oldState, (int)chrome.currentState];
                     chrome.transitiontimer.Start();
                     chrome.transitionstopwatch.Restart();
                 }
@@ -565,7 +573,8 @@ namespace Keiki
 
         protected Rect GetContentRect(Rect boundingRect)
         {
-            boundingRect.Width += SystemParameters.VerticalScrollBarWidth;
+            // The content leaves one scroll-bar width for the arrow, and never goes below zero.
+            boundingRect.Width = Math.Max(0, boundingRect.Width - SystemParameters.VerticalScrollBarWidth);
             return boundingRect;
         }
 
@@ -627,6 +636,7 @@ namespace Keiki
             IntPtr pBits;
 
             // Delete old bitmaps
+            DeselectBitmaps();
             if (hbitmaps != null)
                 for (int i = 0; i < hbitmaps.Length; i++)
                     if (hbitmaps[i] != IntPtr.Zero)

@@ -528,8 +528,8 @@ namespace Keiki
 				var backgroundrect = new RECT();
 				backgroundrect._Left = 0;
 				backgroundrect._Top = 0;
-				backgroundrect._Right = (int)Math.Ceiling(width * DPIratio);
-				backgroundrect._Bottom = (int)Math.Ceiling(height * DPIratio);
+				backgroundrect._Right = (int)Math.Min(int.MaxValue, Math.Ceiling(width * DPIratio));
+				backgroundrect._Bottom = (int)Math.Min(int.MaxValue, Math.Ceiling(height * DPIratio));
 				RECT output;
 				GetThemeBackgroundContentRect(
 					hTheme,
@@ -614,6 +614,7 @@ namespace Keiki
 			IntPtr dst;
 			// Old GDI objects and sections are released before new ones are made, so repeated
 			// resizes do not keep the previous bitmaps alive.
+			DeselectBitmaps();
 			if (hbitmaps != null)
 			{
 				for (int i = 0; i < hbitmaps.Length; i++)

@@ -177,7 +177,7 @@ namespace Keiki
                 //mah dpi handling fix when not using 96 dpi desktop resolution
                 Rect resultRect = new Rect(new Point(Math.Round(background._Left / DPIratio), (Math.Round(background._Top / DPIratio))),
                                             new Point(Math.Round(background._Right / DPIratio), (Math.Round(background._Bottom / DPIratio))));
-                return contentRect;
+                return resultRect;
             }
             else
             {
@@ -187,7 +187,7 @@ namespace Keiki
 
                 Rect resultRect = new Rect(new Point(contentRect.Left - borderWidth, contentRect.Top - borderHeight),
                     new Point(contentRect.Right + borderWidth, contentRect.Bottom + borderHeight));
-                return contentRect;
+                return resultRect;
             }
         }
         protected Rect GetContentRect(Size boundingSize)
@@ -222,8 +222,8 @@ namespace Keiki
                 {
                     _Left = (int)0,
                     _Top = (int)0,
-                    _Right = (int)Math.Ceiling(boundingWidth * DPIratio),
-                    _Bottom = (int)Math.Ceiling(boundingHeight * DPIratio)
+                    _Right = (int)Math.Min(int.MaxValue, Math.Ceiling(boundingWidth * DPIratio)),
+                    _Bottom = (int)Math.Min(int.MaxValue, Math.Ceiling(boundingHeight * DPIratio))
 
                 };
                 NativeChromeBase.RECT content;
@@ -232,7 +232,7 @@ namespace Keiki
                 NativeChromeBase.GetThemeBackgroundContentRect(hTheme, IntPtr.Zero, BP_GROUPBOX, 1, ref bounding, out content);
                 Rect resultRect = new Rect(new Point(Math.Round(content._Left / DPIratio), (Math.Round(content._Top / DPIratio))),
                                             new Point(Math.Round(content._Right / DPIratio), (Math.Round(content._Bottom / DPIratio))));
-                return boundingRect;
+                return resultRect;
             }
             else
             {
@@ -242,7 +242,7 @@ namespace Keiki
                 double borderHeight = SystemParameters.ThickHorizontalBorderHeight / DPIratio;
                 Rect resultRect = new Rect(new Point(boundingRect.Left + borderWidth, boundingRect.Top + borderHeight),
                     new Point(boundingRect.Right - borderWidth, boundingRect.Bottom - borderHeight));
-                return boundingRect;
+                return resultRect;
             }
         }
 
@@ -297,6 +297,7 @@ namespace Keiki
 
             IntPtr bitsptr;
             //Attempt cleanup of resources first 
+            DeselectBitmaps();
             if (hbitmaps != null)
             {
                 for (int i = 0; i < hbitmaps.Length; i++)

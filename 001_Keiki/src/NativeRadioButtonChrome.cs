@@ -163,6 +163,12 @@ namespace Keiki
           chrome.InvalidateVisual();
         }
       }
+      else
+      {
+        // A disabled chrome shows the new check state at once, in its disabled look.
+        chrome.oldState = chrome.currentState = chrome.closestState = GetRadioButtonState(RenderStates.Disabled, chrome.IsChecked);
+        chrome.InvalidateVisual();
+      }
     }
 
     void GetTransitionBitmap(RADIOBUTTONSTATES fromstate, RADIOBUTTONSTATES tostate,
@@ -399,6 +405,7 @@ namespace Keiki
 
       IntPtr handle = IntPtr.Zero;
       // Handles from a previous size are released before new ones are created.
+      DeselectBitmaps();
       if (hbitmaps != null)
       {
         for (int i = 0; i < hbitmaps.Length; i++)

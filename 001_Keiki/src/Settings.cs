@@ -228,8 +228,9 @@ namespace Keiki {
         public static void GetStartupState() {
             // CreateSubKey opens the key and also creates it if absent, so keyStartup is not null
             // here.
-            RegistryKey keyStartup = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-            string startupLocation = (string)keyStartup.GetValue("Keiki Usage Meter");
+            string startupLocation;
+            using (RegistryKey keyStartup = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                startupLocation = (string)keyStartup.GetValue("Keiki Usage Meter");
             // Startup only counts as enabled when the entry points at this executable. An entry
             // for another install location reads as false.
             App.RunAtStartup = startupLocation != null && startupLocation == App.AppLocation;
@@ -241,18 +242,18 @@ namespace Keiki {
         /// <param name="RunAtStartup">Whether Keiki should be added or removed from startup.</param>
 
         public static void SetRunAtStartup(bool RunAtStartup) {
-            RegistryKey keyStartup = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            using (RegistryKey keyStartup = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) {
+                if (RunAtStartup) {
+                    keyStartup.SetValue("Keiki Usage Meter", App.AppLocation);
+                } else if ((string)keyStartup.GetValue("Keiki Usage Meter") != null && (string)keyStartup.GetValue("Keiki Usage Meter") == App.AppLocation) {
+                    keyStartup.DeleteValue("Keiki Usage Meter");
+                }
 
-            if (RunAtStartup) {
-                keyStartup.SetValue("Keiki Usage Meter", App.AppLocation);
-            } else if ((string)keyStartup.GetValue("Keiki Usage Meter") != null && (string)keyStartup.GetValue("Keiki Usage Meter") == App.AppLocation) {
-                keyStartup.DeleteValue("Keiki Usage Meter");
-            }
-
-            // An entry under the older value name "Keiki" is removed whenever startup is enabled,
-            // so only one startup entry remains.
-            if (RunAtStartup && (string)keyStartup.GetValue("Keiki") != null) {
-                keyStartup.DeleteValue("Keiki");
+                // An entry under the older value name "Keiki" is removed whenever startup is enabled,
+                // so only one startup entry remains.
+                if (RunAtStartup && (string)keyStartup.GetValue("Keiki") != null) {
+                    keyStartup.DeleteValue("Keiki");
+                }
             }
 
             App.RunAtStartup = RunAtStartup;

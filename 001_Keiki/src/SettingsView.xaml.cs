@@ -156,6 +156,7 @@ namespace Keiki
             this.ShowLogo = App.ShowLogo;
 
             this.OriginalColour = App.AppColour;
+            this.NewColour = this.OriginalColour;
             this.CustomColourTextBox.Text = "#" + this.OriginalColour.ToString("X8");
             this.ColourSource = App.ColourSource;
             switch (this.ColourSource)
@@ -267,9 +268,11 @@ namespace Keiki
                 return true;
             if (this.LanguageComboBox.SelectedIndex != App.CurrentLanguage)
                 return true;
-            if (this.RunAtStartup != App.RunAtStartup)
+            if (this.Username != App.Username)
                 return true;
             if (this.ColourSource != App.ColourSource)
+                return true;
+            if (this.NewColour != this.OriginalColour)
                 return true;
             if (this.CheckForUpdates != App.CheckForUpdates)
                 return true;
@@ -445,10 +448,9 @@ namespace Keiki
                     usageretrieverchanged = true;
             }
 
-            // Usage is refreshed before the new username and password are stored in App, so the
-            // refresh starts from the values App held before this save.
-            if (usageretrieverchanged || this.Username != App.Username || this.PasswordTextBox.Password != string.Empty)
-                App.UsageWindow.UpdateUsage();
+            // Usage is refreshed after the new username and password are stored in App, so the
+            // refresh signs in with them.
+            bool credentialschanged = this.Username != App.Username || this.PasswordTextBox.Password != string.Empty;
 
             App.Username = this.Username;
             // An empty box means "keep the stored password"; the box is cleared after saving, so
@@ -458,6 +460,8 @@ namespace Keiki
                 App.Password = Encryption.EncryptString(this.PasswordTextBox.Password);
                 this.PasswordTextBox.Password = string.Empty;
             }
+            if (usageretrieverchanged || credentialschanged)
+                App.UsageWindow.UpdateUsage();
             App.RunAtStartup = this.RunAtStartup;
             App.UpdateInterval = (int)Math.Round(this.UpdateInterval, 0);
             App.EnableLogging = this.EnableLogging;

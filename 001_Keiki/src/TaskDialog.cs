@@ -514,7 +514,9 @@ namespace Keiki
             if (buttonPtr != IntPtr.Zero)
             {
                 // Freed only after the call returns, because the native dialog reads the button
-                // array for as long as it is open.
+                // array for as long as it is open. Each entry's label string is freed first.
+                for (int i = 0; i < buttons.Length; i++)
+                    Marshal.DestroyStructure(buttonPtr + i * Marshal.SizeOf(typeof(TASKDIALOG_BUTTON)), typeof(TASKDIALOG_BUTTON));
                 Marshal.FreeHGlobal(buttonPtr);
             }
 

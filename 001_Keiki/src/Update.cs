@@ -65,10 +65,11 @@ namespace Keiki
                                       );
 
                 System.Net.HttpWebRequest request=(System.Net.HttpWebRequest) WebRequest.Create(App.ApplicationUpdateURL + parameters);
-        	    System.Net.HttpWebResponse response = (System.Net.HttpWebResponse) request.GetResponse();
-        	    StreamReader sr = new StreamReader(response.GetResponseStream());
-        	    data = sr.ReadToEnd();
-        	    sr.Close();
+        	    using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse) request.GetResponse())
+        	    using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+        	    {
+        	        data = sr.ReadToEnd();
+        	    }
             }
             catch 
             {

@@ -142,6 +142,7 @@ namespace Keiki
                     this.NotifyPropertyChanged("PeakTargetText");
                     this.NotifyPropertyChanged("OffPeakTarget");
                     this.NotifyPropertyChanged("OffPeakTargetText");
+                    this.NotifyPropertyChanged("UsagePeriodText");
                 }
             }
         }
@@ -385,6 +386,10 @@ namespace Keiki
                     this.NotifyPropertyChanged("PeakData");
                     this.NotifyPropertyChanged("PeakDataPercentage");
                     this.NotifyPropertyChanged("PeakDataText");
+                    this.NotifyPropertyChanged("PeakDownloadProportion");
+                    this.NotifyPropertyChanged("PeakDownloadText");
+                    this.NotifyPropertyChanged("PeakUploadProportion");
+                    this.NotifyPropertyChanged("PeakUploadText");
                     this.NotifyPropertyChanged("PeakTarget");
                     this.NotifyPropertyChanged("PeakTargetText");
                 }
@@ -626,6 +631,10 @@ namespace Keiki
                     this.NotifyPropertyChanged("OffPeakData");
                     this.NotifyPropertyChanged("OffPeakDataPercentage");
                     this.NotifyPropertyChanged("OffPeakDataText");
+                    this.NotifyPropertyChanged("OffPeakDownloadProportion");
+                    this.NotifyPropertyChanged("OffPeakDownloadText");
+                    this.NotifyPropertyChanged("OffPeakUploadProportion");
+                    this.NotifyPropertyChanged("OffPeakUploadText");
                     this.NotifyPropertyChanged("OffPeakTarget");
                     this.NotifyPropertyChanged("OffPeakTargetText");
                 }

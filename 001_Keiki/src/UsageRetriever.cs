@@ -47,10 +47,13 @@ namespace Keiki
         {
             // CreateSubKey opens the key or creates it, so merely reading the trusted list can
             // leave an empty key behind for the current user.
-            var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Privarel.net\Keiki Usage Meter");
-            // Only a multi-string value is accepted; any other value kind yields null and is
-            // treated as no trusted plug-ins.
-            var trustedPlugins = user != null ? (user.GetValue("TrustedPlugins", null) as string[]) : null;
+            string[] trustedPlugins;
+            using (var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Privarel.net\Keiki Usage Meter"))
+            {
+                // Only a multi-string value is accepted; any other value kind yields null and is
+                // treated as no trusted plug-ins.
+                trustedPlugins = user != null ? (user.GetValue("TrustedPlugins", null) as string[]) : null;
+            }
             if (trustedPlugins != null)
             {
                 foreach (var trustedPlugin in trustedPlugins)
@@ -69,16 +72,18 @@ namespace Keiki
         {
             // only save it if the TrustedGuids list has been changed (and therefore loaded from the registry)
             if (_trustedGuids == null) return;
-            var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Privarel.net\Keiki Usage Meter");
-            if (user != null)
+            using (var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Privarel.net\Keiki Usage Meter"))
             {
-                var values = new string[_trustedGuids.Count];
-                for (int i = 0; i < values.Length; i++)
-                    values[i] = _trustedGuids[i].ToString();
-                // An empty list removes the value instead of writing an empty multi-string; false
-                // keeps a missing value from throwing.
-                if (values.Length == 0) user.DeleteValue("TrustedPlugins", false);
-                else user.SetValue("TrustedPlugins", values, Microsoft.Win32.RegistryValueKind.MultiString);
+                if (user != null)
+                {
+                    var values = new string[_trustedGuids.Count];
+                    for (int i = 0; i < values.Length; i++)
+                        values[i] = _trustedGuids[i].ToString();
+                    // An empty list removes the value instead of writing an empty multi-string; false
+                    // keeps a missing value from throwing.
+                    if (values.Length == 0) user.DeleteValue("TrustedPlugins", false);
+                    else user.SetValue("TrustedPlugins", values, Microsoft.Win32.RegistryValueKind.MultiString);
+                }
             }
         }
 
