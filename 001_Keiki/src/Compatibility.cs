@@ -99,7 +99,7 @@ namespace Keiki
             return pixels * 96.0 / GetScreenCaps(LOGPIXELSX);
         }
 
-        private static int GetScreenCaps(int index)
+        internal static int GetScreenCaps(int index)
         {
             var hdc = GetDC(IntPtr.Zero);
             try

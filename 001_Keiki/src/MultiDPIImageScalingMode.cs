@@ -18,15 +18,6 @@ namespace Keiki
         private Uri imageuri;
         private BitmapScalingMode fallbackscalingmode;
 
-        #region Interop
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetDC(IntPtr hWnd);
-        [DllImport("user32.dll")]
-        private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
-        [DllImport("gdi32.dll")]
-        private static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
-        #endregion
-
         #region Constructor
 
         public MultiDPIImageScalingMode(string path)
@@ -70,10 +61,8 @@ namespace Keiki
         static MultiDPIImageScalingMode()
         {
             // Screen DPI is read once per process, so later DPI changes are not seen.
-            IntPtr screen = GetDC(IntPtr.Zero);
-            DPIX = GetDeviceCaps(screen, LOGPIXELSX);
-            DPIY = GetDeviceCaps(screen, LOGPIXELSY);
-            ReleaseDC(IntPtr.Zero, screen);
+            DPIX = Compatibility.GetScreenCaps(LOGPIXELSX);
+            DPIY = Compatibility.GetScreenCaps(LOGPIXELSY);
             DPI = GetDPI(DPIX, DPIY);
         }
 

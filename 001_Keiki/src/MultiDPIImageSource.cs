@@ -20,15 +20,6 @@ namespace Keiki
         private static int DPIY;
         private static int DPI;
 
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetDC(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
-
-        [DllImport("gdi32.dll")]
-        private static extern int GetDeviceCaps(IntPtr hdc, int nIndex);
-
         private Uri imageuri;
 
         /// <summary>
@@ -47,10 +38,8 @@ namespace Keiki
         {
             // The screen DPI is read once per process from the desktop device context, so later
             // DPI changes are not picked up.
-            IntPtr screen = GetDC(IntPtr.Zero);
-            DPIX = GetDeviceCaps(screen, LOGPIXELSX);
-            DPIY = GetDeviceCaps(screen, LOGPIXELSY);
-            ReleaseDC(IntPtr.Zero, screen);
+            DPIX = Compatibility.GetScreenCaps(LOGPIXELSX);
+            DPIY = Compatibility.GetScreenCaps(LOGPIXELSY);
             // The larger of the two axes is used, so a frame is never picked that is too small on
             // either axis.
             DPI = GetDPI(DPIX, DPIY);
