@@ -230,7 +230,7 @@ namespace Keiki {
             // here.
             string startupLocation;
             using (RegistryKey keyStartup = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                startupLocation = (string)keyStartup.GetValue("Keiki Usage Meter");
+                startupLocation = (string)keyStartup.GetValue(App.RegistryValueName);
             // Startup only counts as enabled when the entry points at this executable. An entry
             // for another install location reads as false.
             App.RunAtStartup = startupLocation != null && startupLocation == App.AppLocation;
@@ -244,9 +244,9 @@ namespace Keiki {
         public static void SetRunAtStartup(bool RunAtStartup) {
             using (RegistryKey keyStartup = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) {
                 if (RunAtStartup) {
-                    keyStartup.SetValue("Keiki Usage Meter", App.AppLocation);
-                } else if ((string)keyStartup.GetValue("Keiki Usage Meter") != null && (string)keyStartup.GetValue("Keiki Usage Meter") == App.AppLocation) {
-                    keyStartup.DeleteValue("Keiki Usage Meter");
+                    keyStartup.SetValue(App.RegistryValueName, App.AppLocation);
+                } else if ((string)keyStartup.GetValue(App.RegistryValueName) != null && (string)keyStartup.GetValue(App.RegistryValueName) == App.AppLocation) {
+                    keyStartup.DeleteValue(App.RegistryValueName);
                 }
 
                 // An entry under the older value name "Keiki" is removed whenever startup is enabled,

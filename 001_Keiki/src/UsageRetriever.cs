@@ -48,7 +48,7 @@ namespace Keiki
             // CreateSubKey opens the key or creates it, so merely reading the trusted list can
             // leave an empty key behind for the current user.
             string[] trustedPlugins;
-            using (var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Privarel.net\Keiki Usage Meter"))
+            using (var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(App.RegistrySettingsLocation))
             {
                 // Only a multi-string value is accepted; any other value kind yields null and is
                 // treated as no trusted plug-ins.
@@ -72,7 +72,7 @@ namespace Keiki
         {
             // only save it if the TrustedGuids list has been changed (and therefore loaded from the registry)
             if (_trustedGuids == null) return;
-            using (var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Privarel.net\Keiki Usage Meter"))
+            using (var user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(App.RegistrySettingsLocation))
             {
                 if (user != null)
                 {
