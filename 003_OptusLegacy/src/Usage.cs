@@ -83,7 +83,7 @@ namespace OptusLegacy
                     // One flag per search index. When it is false, a missing item throws. When it
                     // is true, a missing item becomes "0". Only the period, last update and index
                     // 10 are required.
-                    bool[] zeroIfNotFundFlags = { true, false, false, true, true, true, true, true, true, true, false, true };
+                    bool[] zeroIfNotFoundFlags = { true, false, false, true, true, true, true, true, true, true, false, true };
 
                     string[] allFound = new string[startSearchStrings.Length];
 
@@ -99,12 +99,12 @@ namespace OptusLegacy
                         int startIndex = responseFromServer.IndexOf(startSearchStrings[searchIndex], previousEndIndex) + startSearchStrings[searchIndex].Length;
                         int endIndex = responseFromServer.IndexOf(endSearchStrings[searchIndex], startIndex);
 
-                        if (!zeroIfNotFundFlags[searchIndex] && (startIndex - startSearchStrings[searchIndex].Length == -1 || endIndex == -1))
+                        if (!zeroIfNotFoundFlags[searchIndex] && (startIndex - startSearchStrings[searchIndex].Length == -1 || endIndex == -1))
                         {
                             throw new Exception(String.Format("Usage web page was not in the expected form. Failed to find item {0}. Raw data: {1}", searchIndex, responseFromServer));
                         }
 
-                        if (zeroIfNotFundFlags[searchIndex] && (startIndex - startSearchStrings[searchIndex].Length == -1 || endIndex == -1))
+                        if (zeroIfNotFoundFlags[searchIndex] && (startIndex - startSearchStrings[searchIndex].Length == -1 || endIndex == -1))
                         {
                             allFound[searchIndex] = "0";
                             continue;
@@ -224,10 +224,10 @@ namespace OptusLegacy
                 headerGrabber.Method = "POST";
                 headerGrabber.ContentType = "application/x-www-form-urlencoded";
                 headerGrabber.AllowAutoRedirect = true;
-                headerGrabber.ContentLength = (long)stringBuffer.Length;
-                using (Stream streamWriter = headerGrabber.GetRequestStream())
+                headerGrabber.ContentLength = stringBuffer.Length;
+                using (Stream requestStream = headerGrabber.GetRequestStream())
                 {
-                    streamWriter.Write(stringBuffer, 0, stringBuffer.Length);
+                    requestStream.Write(stringBuffer, 0, stringBuffer.Length);
                 }
 
                 // The sign-in response body is not used. Only the cookies it leaves in
@@ -237,13 +237,13 @@ namespace OptusLegacy
 
                 token.Token.ThrowIfCancellationRequested();
 
-                HttpWebRequest postData = (HttpWebRequest)HttpWebRequest.Create(UsageURL);
-                postData.CookieContainer = accountCookies;
-                postData.Method = "GET";
-                postData.Timeout = 60000;
+                HttpWebRequest usageRequest = (HttpWebRequest)HttpWebRequest.Create(UsageURL);
+                usageRequest.CookieContainer = accountCookies;
+                usageRequest.Method = "GET";
+                usageRequest.Timeout = 60000;
 
                 string pageText;
-                using (HttpWebResponse webResponse = (HttpWebResponse)postData.GetResponse())
+                using (HttpWebResponse webResponse = (HttpWebResponse)usageRequest.GetResponse())
                 {
                     token.Token.ThrowIfCancellationRequested();
 
