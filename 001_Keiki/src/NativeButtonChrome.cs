@@ -49,7 +49,7 @@ namespace Keiki
         public AnimationSettings Animated
         {
             get { return (AnimationSettings)GetValue(AnimatedProperty); }
-            set { SetValue(AnimatedProperty, value as object); }
+            set { SetValue(AnimatedProperty, value); }
         }
 
         protected override bool Animates()
@@ -137,7 +137,7 @@ namespace Keiki
             transitionDurations = new uint[transitioncount, transitioncount];
             // Without a theme, or before Vista, every duration stays 0. That leaves the table in
             // place, so lookups from the handlers still land on a valid entry.
-            if (hTheme != ((System.IntPtr)0) && IsVistaPlus())
+            if (hTheme != IntPtr.Zero && IsVistaPlus())
             {
                 foreach (PUSHBUTTONSTATES s1 in Enum.GetValues(typeof(PUSHBUTTONSTATES)))
                 {
@@ -179,7 +179,7 @@ namespace Keiki
             {
                 // With no theme, the system text colours are used, in grey for DISABLED. Each
                 // colour is also stored as CIELab so transitions can blend it.
-                if (hTheme != ((System.IntPtr)0)) ForegroundBrushes[(int)state] = GetThemedFontBrush(hTheme, BP_PUSHBUTTON, (int)state);
+                if (hTheme != IntPtr.Zero) ForegroundBrushes[(int)state] = GetThemedFontBrush(hTheme, BP_PUSHBUTTON, (int)state);
                 else ForegroundBrushes[(int)state] = state == PUSHBUTTONSTATES.PBS_DISABLED ? SystemColors.GrayTextBrush : SystemColors.ControlTextBrush;
                 ForegroundColours[(int)state] = ColourSpace.ColorSpaceHelper.RGBtoLab(ForegroundBrushes[(int)state].Color);
             }
@@ -247,13 +247,13 @@ namespace Keiki
             // hbitmaps starts at 0.
             SelectObject(mdc, hbitmaps[(int)tostate - 1]);
             SelectObject(mdcTemp, transitionHbitmap);
-            BLENDFUNCTION blend = new BLENDFUNCTION(0, 0, 255, 0);
+            BLENDFUNCTION blend = new BLENDFUNCTION(AC_SRC_OVER, 0, 255, 0);
             // First the target image is copied in at full opacity, then the source image is
             // blended over it with an alpha of 255-alpha. So alpha 0 shows only the old state and
             // alpha 255 shows only the new one.
             AlphaBlend(mdcTemp, 0, 0, w, h, mdc, 0, 0, w, h, blend);
             SelectObject(mdc, hbitmaps[(int)fromstate - 1]);
-            BLENDFUNCTION blend2 = new BLENDFUNCTION(0, 0, (byte)(255 - alpha), 0);
+            BLENDFUNCTION blend2 = new BLENDFUNCTION(AC_SRC_OVER, 0, (byte)(255 - alpha), 0);
             AlphaBlend(mdcTemp, 0, 0, w, h, mdc, 0, 0, w, h, blend2);
         }
 
@@ -579,7 +579,7 @@ namespace Keiki
         protected Rect GetBackgroundRect(Rect contentRect)
         {
             Rect rect;
-            if (hTheme != ((IntPtr)0))
+            if (hTheme != IntPtr.Zero)
             {
                 RECT contentRECT = new RECT()
                 {
@@ -591,7 +591,7 @@ namespace Keiki
                 RECT backgroundRect;
                 // The theme works in device pixels, so logical units are scaled by DPIratio on the
                 // way in and divided back out on the way out.
-                GetThemeBackgroundExtent(hTheme, hdc, (int)BP_PUSHBUTTON, 1, ref contentRECT, out backgroundRect);
+                GetThemeBackgroundExtent(hTheme, hdc, BP_PUSHBUTTON, 1, ref contentRECT, out backgroundRect);
                 rect = new Rect(new Point(Math.Round(backgroundRect._Left / DPIratio), Math.Round(backgroundRect._Top / DPIratio)), new Point(Math.Round(backgroundRect._Right / DPIratio), Math.Round(backgroundRect._Bottom / DPIratio)));
             }
             else
@@ -612,7 +612,7 @@ namespace Keiki
         protected Rect GetContentRect(Rect boundingRect)
         {
             Rect rect;
-            if (hTheme != ((IntPtr)0))
+            if (hTheme != IntPtr.Zero)
             {
                 int width;
                 // An infinite measure size is clamped to int.MaxValue before the integer RECT is
@@ -643,7 +643,7 @@ namespace Keiki
                     _Bottom = (int)Math.Min(int.MaxValue, Math.Ceiling(height * DPIratio))
                 };
                 RECT contentRect;
-                GetThemeBackgroundContentRect(hTheme, new IntPtr(0), (int)BP_PUSHBUTTON, 1, ref boundingRECT, out contentRect);
+                GetThemeBackgroundContentRect(hTheme, IntPtr.Zero, BP_PUSHBUTTON, 1, ref boundingRECT, out contentRect);
                 rect = new Rect(new Point(Math.Round(contentRect._Left / DPIratio), Math.Round(contentRect._Top / DPIratio)), new Point(Math.Round(contentRect._Right / DPIratio), Math.Round(contentRect._Bottom / DPIratio)));
             }
             else
@@ -669,7 +669,7 @@ namespace Keiki
                 PUSHBUTTONSTATES chromestate = PUSHBUTTONSTATES.PBS_NORMAL;
                 if (!IsEnabled) chromestate = PUSHBUTTONSTATES.PBS_DISABLED;
                 else if (RenderPressed) chromestate = PUSHBUTTONSTATES.PBS_PRESSED;
-                else if (RenderMouseOver && hTheme != ((IntPtr)0)) chromestate = PUSHBUTTONSTATES.PBS_HOT;
+                else if (RenderMouseOver && hTheme != IntPtr.Zero) chromestate = PUSHBUTTONSTATES.PBS_HOT;
                 else if (RenderDefaulted) chromestate = PUSHBUTTONSTATES.PBS_DEFAULTED;
                 Foreground = ForegroundBrushes[(int)chromestate];
                 dc.DrawImage(images[(int)chromestate], bounds);
@@ -682,7 +682,7 @@ namespace Keiki
             int height = (int)Math.Round(currentbounds.Height * DPIratio);
             // Classic drawing has no alpha, so Bgr32 is used. Themed drawing produces per-pixel
             // alpha, so it uses Pbgra32.
-            PixelFormat fmt = hTheme == ((IntPtr)0) ? PixelFormats.Bgr32 : PixelFormats.Pbgra32;
+            PixelFormat fmt = hTheme == IntPtr.Zero ? PixelFormats.Bgr32 : PixelFormats.Pbgra32;
 
             int bitDepth = fmt.BitsPerPixel;
             // For example, a 75×23 button at a DPIratio of 1.25 becomes 94×29 device pixels. With
@@ -724,10 +724,10 @@ namespace Keiki
             {
                 for (int i = 0; i < hbitmaps.Length; i++)
                 {
-                    if (hbitmaps[i] != (IntPtr)0)
+                    if (hbitmaps[i] != IntPtr.Zero)
                     {
                         DeleteObject(hbitmaps[i]);
-                        hbitmaps[i] = (IntPtr)0;
+                        hbitmaps[i] = IntPtr.Zero;
                     }
                 }
             }
@@ -735,22 +735,22 @@ namespace Keiki
             {
                 for (int i = 0; i < memsections.Length; i++)
                 {
-                    if (memsections[i] != (IntPtr)0)
+                    if (memsections[i] != IntPtr.Zero)
                     {
                         CloseHandle(memsections[i]);
-                        memsections[i] = (IntPtr)0;
+                        memsections[i] = IntPtr.Zero;
                     }
                 }
             }
-            if (transitionHbitmap != (IntPtr)0)
+            if (transitionHbitmap != IntPtr.Zero)
             {
                 CloseHandle(transitionMemsection);
-                transitionMemsection = (IntPtr)0;
+                transitionMemsection = IntPtr.Zero;
             }
-            if (transitionHbitmap != (IntPtr)0)
+            if (transitionHbitmap != IntPtr.Zero)
             {
                 DeleteObject(transitionHbitmap);
-                transitionHbitmap = (IntPtr)0;
+                transitionHbitmap = IntPtr.Zero;
             }
 
             // The state bitmaps and memory sections leave out the unused slot 0 of images, so
@@ -771,7 +771,7 @@ namespace Keiki
                 SelectObject(mdc, hbitmaps[i - 1]);
                 // Each state value is passed straight through as the theme state ID, so the enum
                 // values must stay equal to the PUSHBUTTONSTATES IDs in UxTheme.
-                if (hTheme != ((IntPtr)0)) DrawThemeBackground(hTheme, mdc, BP_PUSHBUTTON, i, ref r, ref r);
+                if (hTheme != IntPtr.Zero) DrawThemeBackground(hTheme, mdc, BP_PUSHBUTTON, i, ref r, ref r);
                 else
                 {
                     uint content = DFCS_BUTTONPUSH;

@@ -280,13 +280,13 @@ namespace Keiki
             SelectObject(mdc, hbitmaps[(int)tostate - 1]);
             SelectObject(mdcTemp, transitionHbitmap);
 
-            BLENDFUNCTION blendFunction = new BLENDFUNCTION(0, 0, 255, 0);
+            BLENDFUNCTION blendFunction = new BLENDFUNCTION(AC_SRC_OVER, 0, 255, 0);
             AlphaBlend(mdcTemp, 0, 0, x_width, x_height, mdc, 0, 0, x_width, x_height, blendFunction);
 
             SelectObject(mdc, hbitmaps[(int)fromstate - 1]);
             // For example, alpha 0 shows the source state fully and alpha 255 leaves only the
             // target. At alpha 128, each state carries about half.
-            BLENDFUNCTION blendFunction2 = new BLENDFUNCTION(0, 0, (byte)(255 - alpha), 0);
+            BLENDFUNCTION blendFunction2 = new BLENDFUNCTION(AC_SRC_OVER, 0, (byte)(255 - alpha), 0);
             AlphaBlend(mdcTemp, 0, 0, x_width, x_height, mdc, 0, 0, x_width, x_height, blendFunction2);
         }
 

@@ -232,7 +232,7 @@ namespace Keiki
                 };
 
             // A 33.3 ms interval gives about 30 frames per second.
-            transitiontimer.Interval = TimeSpan.FromMilliseconds(33.33333333333333333);
+            transitiontimer.Interval = TimeSpan.FromMilliseconds(500.0d / 15.0d);
         }
 
 
@@ -692,11 +692,10 @@ namespace Keiki
                     if (Part == Parts.DropDownArrow)
                     {
                         uint state = DFCS_SCROLLCOMBOBOX;
-                        // In classic mode, state 4 is disabled and state 3 is pressed. States 1
-                        // and 2 draw the same plain button.
-                        if (i == 4)
+                        // In classic mode, normal and hot draw the same plain button.
+                        if (i == (int)COMBOBOXSTYLESTATES.CBXS_DISABLED)
                             state |= DFCS_INACTIVE;
-                        else if (i == 3)
+                        else if (i == (int)COMBOBOXSTYLESTATES.CBXS_PRESSED)
                             state |= DFCS_FLAT | DFCS_PUSHED;
 
                         DrawFrameControl(mdc, ref rcStrut, DFC_SCROLL, state);

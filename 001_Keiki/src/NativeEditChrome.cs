@@ -132,7 +132,7 @@ namespace Keiki
 				new FrameworkPropertyMetadata(typeof(NativeEditChrome)));
 			BackgroundProperty = Control.BackgroundProperty.AddOwner(
 				typeof(NativeEditChrome),
-				new FrameworkPropertyMetadata((Brush)null, FrameworkPropertyMetadataOptions.AffectsRender));
+				new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
 			RenderMouseOverProperty = DependencyProperty.Register(
 				"RenderMouseOver", typeof(bool), typeof(NativeEditChrome),
 				new FrameworkPropertyMetadata(false, OnRenderMouseOverChanged));
@@ -218,7 +218,7 @@ namespace Keiki
 			SelectObject(mdc, hbitmaps[(int)tostate - 1]);
 			SelectObject(mdcTemp, transitionHbitmap);
 			BLENDFUNCTION blendFunction = new BLENDFUNCTION(
-				0, // BlendOp
+				AC_SRC_OVER, // BlendOp
 				0, // Flags
 				255, // SourceConstantAlpha
 				0); // AlphaFormat
@@ -238,7 +238,7 @@ namespace Keiki
 
 			SelectObject(mdc, hbitmaps[(int)fromstate - 1]);
 			BLENDFUNCTION blendFunction2 = new BLENDFUNCTION(
-				0, // BlendOp
+				AC_SRC_OVER, // BlendOp
 				0, // Flags
 				(byte)(255 - alpha), // SourceConstantAlpha
 				0); // AlphaFormat

@@ -220,8 +220,8 @@ namespace Keiki
                 }
                 NativeChromeBase.RECT bounding = new NativeChromeBase.RECT
                 {
-                    _Left = (int)0,
-                    _Top = (int)0,
+                    _Left = 0,
+                    _Top = 0,
                     _Right = (int)Math.Min(int.MaxValue, Math.Ceiling(boundingWidth * DPIratio)),
                     _Bottom = (int)Math.Min(int.MaxValue, Math.Ceiling(boundingHeight * DPIratio))
 
@@ -280,7 +280,6 @@ namespace Keiki
             IntPtr tempsection = new IntPtr(-1);
 
             NativeChromeBase.BITMAPV5HEADER bitmap = new NativeChromeBase.BITMAPV5HEADER();
-            bitmap = default(NativeChromeBase.BITMAPV5HEADER);
             bitmap.bV5Size = (uint)Marshal.SizeOf(bitmap);
             bitmap.bV5Width = PWIDTH;
             // A negative height makes the DIB top-down, so row 0 of the section is the top row.
