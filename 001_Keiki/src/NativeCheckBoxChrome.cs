@@ -273,21 +273,21 @@ namespace Keiki
         {
             // Bitmaps are in device pixels, so the bounds are scaled the same way UpdateBitmaps
             // scaled them.
-            int x_width = (int)Math.Round(bounds.Width * DPIratio);
-            int x_height = (int)Math.Round(bounds.Height * DPIratio);
+            int width = (int)Math.Round(bounds.Width * DPIratio);
+            int height = (int)Math.Round(bounds.Height * DPIratio);
             // The target state is copied at full opacity first. The source state is then laid over
             // it with weight 255 - alpha.
             SelectObject(mdc, hbitmaps[(int)tostate - 1]);
             SelectObject(mdcTemp, transitionHbitmap);
 
             BLENDFUNCTION blendFunction = new BLENDFUNCTION(AC_SRC_OVER, 0, 255, 0);
-            AlphaBlend(mdcTemp, 0, 0, x_width, x_height, mdc, 0, 0, x_width, x_height, blendFunction);
+            AlphaBlend(mdcTemp, 0, 0, width, height, mdc, 0, 0, width, height, blendFunction);
 
             SelectObject(mdc, hbitmaps[(int)fromstate - 1]);
             // For example, alpha 0 shows the source state fully and alpha 255 leaves only the
             // target. At alpha 128, each state carries about half.
             BLENDFUNCTION blendFunction2 = new BLENDFUNCTION(AC_SRC_OVER, 0, (byte)(255 - alpha), 0);
-            AlphaBlend(mdcTemp, 0, 0, x_width, x_height, mdc, 0, 0, x_width, x_height, blendFunction2);
+            AlphaBlend(mdcTemp, 0, 0, width, height, mdc, 0, 0, width, height, blendFunction2);
         }
 
         /// <summary>
@@ -522,24 +522,24 @@ namespace Keiki
         {
             // Device pixel size, for example 13 units at a ratio of 1.5 gives 19.5, which rounds
             // to 20.
-            int ix_width = (int)Math.Round(currentbounds.Width * DPIratio);
-            int ix_height = (int)Math.Round(currentbounds.Height * DPIratio);
+            int width = (int)Math.Round(currentbounds.Width * DPIratio);
+            int height = (int)Math.Round(currentbounds.Height * DPIratio);
 
             // Setup destination dibs and dcs.
             PixelFormat pixelFormat = hTheme == IntPtr.Zero ? PixelFormats.Bgr32 : PixelFormats.Pbgra32;
             int bitsPerPixel = pixelFormat.BitsPerPixel;
             // For example, 20 pixels at 32 bits gives a stride of 80 bytes and, for 20 rows, 1600
             // bytes.
-            int stride = ix_width * (bitsPerPixel / 8);
-            uint memsize = (uint)(stride * ix_height);
+            int stride = width * (bitsPerPixel / 8);
+            uint memsize = (uint)(stride * height);
             const int INVALID_HANDLE_VALUE = -1;
 
             BITMAPV5HEADER dibheader = new BITMAPV5HEADER();
             dibheader.bV5Size = (uint)Marshal.SizeOf(dibheader);
-            dibheader.bV5Width = ix_width;
+            dibheader.bV5Width = width;
             // A negative height makes the DIB top-down, so its first row is the top row, matching
             // the BitmapSource read from the same memory.
-            dibheader.bV5Height = -ix_height;
+            dibheader.bV5Height = -height;
             dibheader.bV5Planes = 1;
             dibheader.bV5BitCount = 32;
             dibheader.bV5AlphaMask = 0xFF000000;
@@ -554,7 +554,7 @@ namespace Keiki
             uint DFCS_PUSHED = 0x0200;
             uint DFCS_CHECKED = 0x0400;
 
-            RECT backgroundbounds = new RECT { _Left = 0, _Top = 0, _Bottom = ix_height, _Right = ix_width };
+            RECT backgroundbounds = new RECT { _Left = 0, _Top = 0, _Bottom = height, _Right = width };
             uint DIB_RGB_COLORS = 0;
             IntPtr tmpbits;
 

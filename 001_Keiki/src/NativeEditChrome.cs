@@ -597,8 +597,8 @@ namespace Keiki
 			// width times 4. For example, a width of 100 gives a stride of 400 and 40000 bytes for
 			// 100 rows.
 			var stride = width * ((bitsPerPixel + 7) / 8);
-			uint pdwLow = (uint)(stride * height);
-			var hSection = new IntPtr(-1);
+			uint sectionSize = (uint)(stride * height);
+			var INVALID_HANDLE_VALUE = new IntPtr(-1);
 			var bitmapInfo = new BITMAPV5HEADER();
 			bitmapInfo.bV5Size = (uint)Marshal.SizeOf(bitmapInfo);
 			bitmapInfo.bV5Width = width;
@@ -651,7 +651,7 @@ namespace Keiki
 			// unused.
 			hbitmaps = new IntPtr[images.Length - 1];
 			memsections = new IntPtr[images.Length - 1];
-			transitionMemsection = CreateFileMapping(hSection, IntPtr.Zero, FileMapProtection.PageReadWrite, 0, pdwLow, null);
+			transitionMemsection = CreateFileMapping(INVALID_HANDLE_VALUE, IntPtr.Zero, FileMapProtection.PageReadWrite, 0, sectionSize, null);
 			transitionHbitmap = CreateDIBSection(hdc, ref bitmapInfo, dwUsage, out dst, transitionMemsection, 0);
 			transitionBitmap = (InteropBitmap)Imaging.CreateBitmapSourceFromMemorySection(
 					transitionMemsection,
@@ -660,7 +660,7 @@ namespace Keiki
 					fmt, stride, 0);
 			for (int i = 1; i < images.Length; i++)
 			{
-				memsections[i - 1] = CreateFileMapping(hSection, IntPtr.Zero, FileMapProtection.PageReadWrite, 0, pdwLow, null);
+				memsections[i - 1] = CreateFileMapping(INVALID_HANDLE_VALUE, IntPtr.Zero, FileMapProtection.PageReadWrite, 0, sectionSize, null);
 				hbitmaps[i - 1] = CreateDIBSection(hdc, ref bitmapInfo, dwUsage, out dst, memsections[i - 1], 0);
 				SelectObject(mdc, hbitmaps[i - 1]);
 				if (hTheme != IntPtr.Zero)

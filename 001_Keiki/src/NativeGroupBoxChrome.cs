@@ -277,7 +277,7 @@ namespace Keiki
             int stride = PWIDTH * (bpp / 8);
             uint memsize = (uint)(stride * PHEIGHT);
 
-            IntPtr tempsection = new IntPtr(-1);
+            IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
             NativeChromeBase.BITMAPV5HEADER bitmap = new NativeChromeBase.BITMAPV5HEADER();
             bitmap.bV5Size = (uint)Marshal.SizeOf(bitmap);
@@ -339,7 +339,7 @@ namespace Keiki
             {
                 // Passing an invalid file handle (-1) makes the mapping a pagefile-backed section
                 // of memsize bytes. It backs the DIB and is later wrapped by WPF.
-                memsections[i - 1] = NativeChromeBase.CreateFileMapping(tempsection, IntPtr.Zero, NativeChromeBase.FileMapProtection.PageReadWrite,
+                memsections[i - 1] = NativeChromeBase.CreateFileMapping(INVALID_HANDLE_VALUE, IntPtr.Zero, NativeChromeBase.FileMapProtection.PageReadWrite,
                     0, memsize, null);
                 hbitmaps[i - 1] = NativeChromeBase.CreateDIBSection(hdc, ref bitmap, colorused, out bitsptr, memsections[i - 1], 0);
                 // Selecting the DIB into mdc makes the following GDI and theme calls paint into
@@ -353,9 +353,9 @@ namespace Keiki
                         // 0xff00ff is a COLORREF with red and blue at ff and green at 0. It
                         // pre-fills the bitmap with a key colour that the alpha pass later
                         // recognises.
-                        IntPtr memWrBrush = NativeChromeBase.CreateSolidBrush(0xff00ff);
-                        NativeChromeBase.FillRect(mdc, ref bitmapRect, memWrBrush);
-                        NativeChromeBase.DeleteObject(memWrBrush);
+                        IntPtr keyBrush = NativeChromeBase.CreateSolidBrush(0xff00ff);
+                        NativeChromeBase.FillRect(mdc, ref bitmapRect, keyBrush);
+                        NativeChromeBase.DeleteObject(keyBrush);
                     }
                     // The loop index doubles as the theme state id, so i = 1 draws GBS_NORMAL and
                     // i = 2 draws GBS_DISABLED. The loop order must follow the enum values.
@@ -363,10 +363,10 @@ namespace Keiki
                 }
                 else // compatability/no-aero
                 {
-                    IntPtr memWrBrush = NativeChromeBase.CreateSolidBrush(0xff00ff);
-                    NativeChromeBase.FillRect(mdc, ref bitmapRect, memWrBrush);
+                    IntPtr keyBrush = NativeChromeBase.CreateSolidBrush(0xff00ff);
+                    NativeChromeBase.FillRect(mdc, ref bitmapRect, keyBrush);
                     NativeChromeBase.DrawEdge(mdc, ref bitmapRect, (uint)NativeChromeBase.EdgeFlags.EDGE_ETCHED, (uint)NativeChromeBase.BorderFlags.TopLeftRightBottom);
-                    NativeChromeBase.DeleteObject(memWrBrush);
+                    NativeChromeBase.DeleteObject(keyBrush);
                 }
             }
             for (int i = 1; i < images.Length; i++) //images 0 is left empty deliberately

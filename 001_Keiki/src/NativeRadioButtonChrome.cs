@@ -497,14 +497,14 @@ namespace Keiki
             _Right = (int)Math.Round(12 * NativeChromeBase.DPIratio)
           };
 
-          // Despite its name this brush paints the key colour 0x00FF00FF that the pixel pass below
-          // treats as transparent.
-          IntPtr blackbrush = NativeChromeBase.CreateSolidBrush(0x00FF00FF);
+          // This brush paints the key colour 0x00FF00FF that the pixel pass below treats as
+          // transparent.
+          IntPtr keybrush = NativeChromeBase.CreateSolidBrush(0x00FF00FF);
           NativeChromeBase.SelectObject(mdcTemp, transitionHbitmap);
-          NativeChromeBase.FillRect(mdc, ref bounds, blackbrush);
+          NativeChromeBase.FillRect(mdc, ref bounds, keybrush);
           //If the current theme doesn't support the theme, we can fake it with frame control styles magic.
           NativeChromeBase.DrawFrameControl(mdc, ref checkbounds, dfc, dfcs_flags);
-          NativeChromeBase.DeleteObject(blackbrush);
+          NativeChromeBase.DeleteObject(keybrush);
         }
       }
       for (int i = 1; i < images.Length; i++)
