@@ -69,9 +69,9 @@ namespace Keiki
             SwitchDebugMode(false);
         }
 
-        private void SwitchDebugMode(bool direction)
+        private void SwitchDebugMode(bool enable)
         {
-            if (direction)
+            if (enable)
             {
                 App.DebugMode = true;
                 // The tray menu is rebuilt after the flag changes so its items match the new mode.

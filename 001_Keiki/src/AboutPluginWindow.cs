@@ -90,12 +90,12 @@ namespace Keiki
             // The window handle exists by the time Loaded fires, so the style bits can be changed
             // here.
             var handle = source.CreateHandleRef();
-            var dwKeystyle = NativeMethods.GetWindowLong(handle, NativeMethods.GWL_STYLE);
+            var style = NativeMethods.GetWindowLong(handle, NativeMethods.GWL_STYLE);
             // The style value is pointer sized, and ToInt32 overflows in a 64-bit process, so the
             // mask is applied at the matching width.
-            dwKeystyle = IntPtr.Size == 4 ? new IntPtr(dwKeystyle.ToInt32() & ~NativeMethods.WS_MINIMIZEBOX & ~NativeMethods.WS_MAXIMIZEBOX)
-                  : new IntPtr(dwKeystyle.ToInt64() & ~NativeMethods.WS_MINIMIZEBOX & ~NativeMethods.WS_MAXIMIZEBOX);
-            NativeMethods.SetWindowLong(handle, NativeMethods.GWL_STYLE, dwKeystyle);
+            style = IntPtr.Size == 4 ? new IntPtr(style.ToInt32() & ~NativeMethods.WS_MINIMIZEBOX & ~NativeMethods.WS_MAXIMIZEBOX)
+                  : new IntPtr(style.ToInt64() & ~NativeMethods.WS_MINIMIZEBOX & ~NativeMethods.WS_MAXIMIZEBOX);
+            NativeMethods.SetWindowLong(handle, NativeMethods.GWL_STYLE, style);
         }
 
         private void AuthorURLHyperlinkClick(object sender, RoutedEventArgs e)
@@ -110,12 +110,12 @@ namespace Keiki
 
         private void BlockUnblockButton_Click(object sender, RoutedEventArgs e)
         {
-            // Blocking takes effect at once; unblocking happens only when the dialog returns 0.
+            // Blocking takes effect at once; unblocking happens only when the dialog returns Unblock.
             if (retriever.IsTrusted)
             {
                 retriever.IsTrusted = false;
             }
-            else if (Dialogs.PluginUnblockDialog(this) == 0)
+            else if (Dialogs.PluginUnblockDialog(this) == Dialogs.PluginUnblockOptions.Unblock)
             {
                 retriever.IsTrusted = true;
             }

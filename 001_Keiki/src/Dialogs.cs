@@ -7,7 +7,7 @@ using System.Security.Policy;
 namespace Keiki
 {
     /// <summary>
-    /// Each dialog uses a Code Pack TaskDialog on newer Windows and a plain WPF MessageBox on
+    /// Each dialog uses the native TaskDialog on newer Windows and a plain WPF MessageBox on
     /// legacy Windows. The MessageBox cannot name its buttons, so its text joins instruction and
     /// body and is worded for Yes, No and Cancel.
     /// </summary>

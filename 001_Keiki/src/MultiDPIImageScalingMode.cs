@@ -68,20 +68,20 @@ namespace Keiki
 
         private BitmapScalingMode GetScalingMode(ReadOnlyCollection<BitmapFrame> frames)
         {
-            SortedList<int, BitmapFrame> bitmap = new SortedList<int, BitmapFrame>();
+            SortedList<int, BitmapFrame> framesbydpi = new SortedList<int, BitmapFrame>();
 
             foreach (BitmapFrame frame in frames)
             {
                 // Frames sharing a DPI keep only the first one; Add would throw on a duplicate
                 // key.
-                if (!bitmap.ContainsKey(GetDPI(frame.DpiX, frame.DpiY)))
+                if (!framesbydpi.ContainsKey(GetDPI(frame.DpiX, frame.DpiY)))
                 {
-                    bitmap.Add(GetDPI(frame.DpiX, frame.DpiY), frame);
+                    framesbydpi.Add(GetDPI(frame.DpiX, frame.DpiY), frame);
                 }
             }
 
             // Keys ascend, so the loop stops at the first key at or above the screen DPI.
-            foreach (KeyValuePair<int, BitmapFrame> frame in bitmap)
+            foreach (KeyValuePair<int, BitmapFrame> frame in framesbydpi)
             {
                 if (frame.Key == DPI)
                 {
@@ -102,9 +102,7 @@ namespace Keiki
             try
             {
                 TiffBitmapDecoder tiff = new TiffBitmapDecoder(imageuri, BitmapCreateOptions.None, BitmapCacheOption.Default);
-                var BSM = GetScalingMode(tiff.Frames);
-
-                return BSM;
+                return GetScalingMode(tiff.Frames);
             }
             catch
             {
@@ -119,9 +117,7 @@ namespace Keiki
             try
             {
                 TiffBitmapDecoder tiff = new TiffBitmapDecoder(imageuri, BitmapCreateOptions.None, BitmapCacheOption.Default);
-                var BSM = GetScalingMode(tiff.Frames);
-
-                return BSM;
+                return GetScalingMode(tiff.Frames);
             }
             catch
             {

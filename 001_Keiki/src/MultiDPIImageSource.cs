@@ -58,21 +58,21 @@ namespace Keiki
 
         private BitmapFrame GetBestFrame(System.Collections.ObjectModel.ReadOnlyCollection<BitmapFrame> frames)
         {
-            var bitmaploader = new SortedList<int, BitmapFrame>();
+            var framesbydpi = new SortedList<int, BitmapFrame>();
 
             foreach(BitmapFrame frame in frames)
             {
                 // Only the first frame at each DPI is kept, because SortedList.Add would throw on
                 // a repeated key.
-                if(!bitmaploader.ContainsKey(GetDPI(frame.DpiX, frame.DpiY)))
+                if(!framesbydpi.ContainsKey(GetDPI(frame.DpiX, frame.DpiY)))
                 {
-                    bitmaploader.Add(GetDPI(frame.DpiX, frame.DpiY), frame);
+                    framesbydpi.Add(GetDPI(frame.DpiX, frame.DpiY), frame);
                 }
             }
 
             // Keys are in ascending order, so this returns the first frame at or above the screen
             // DPI: at 120 DPI with frames at 96, 144 and 192, the 144 frame is chosen.
-            foreach(var frame in bitmaploader)
+            foreach(var frame in framesbydpi)
             {
                 if(frame.Key == DPI)
                 {
@@ -85,7 +85,7 @@ namespace Keiki
             }
             // When every frame is below the screen DPI, the largest one is used. A TIFF with no
             // frames makes Last throw, which the callers turn into null.
-            return bitmaploader.Last().Value;
+            return framesbydpi.Last().Value;
         }
 
         public override object ProvideValue(IServiceProvider serviceProvider)
@@ -93,8 +93,7 @@ namespace Keiki
             try
             {
                 var tiffloader = new TiffBitmapDecoder(imageuri, BitmapCreateOptions.None, BitmapCacheOption.Default);
-                var frame = GetBestFrame(tiffloader.Frames);
-                return frame;
+                return GetBestFrame(tiffloader.Frames);
             }
             catch
             {
@@ -109,8 +108,7 @@ namespace Keiki
             try
             {
                 var tiffloader = new TiffBitmapDecoder(imageuri, BitmapCreateOptions.None, BitmapCacheOption.Default);
-                var frame = GetBestFrame(tiffloader.Frames);
-                return frame;
+                return GetBestFrame(tiffloader.Frames);
             }
             catch
             {

@@ -430,7 +430,7 @@ namespace Keiki
 
                 if (App.UsageRetriever != null && !App.UsageRetriever.IsTrusted)
                 {
-                    // Trust is granted only by an explicit Continue; any other answer shows a
+                    // Trust is granted only by an explicit Unblock; any other answer shows a
                     // warning and leaves the plugin untrusted, so usage is not refreshed for it
                     // here.
                     Dialogs.PluginUnblockOptions option = Dialogs.PluginUnblockDialog(this);
@@ -508,7 +508,7 @@ namespace Keiki
             if (languagechanged)
             {
                 // The new language applies fully only after a restart; App.Shutdown(true) is
-                // called only when the user picks DoNow.
+                // called only when the user picks Restart.
                 App.SetLanguage();
                 Dialogs.RestartDialogOptions option = Dialogs.RestartDialog();
                 if (option == Dialogs.RestartDialogOptions.Restart)

@@ -45,10 +45,10 @@ namespace Keiki
         /// to SystemEvents stay a matched pair.
         /// </summary>
         private delegate void UserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e);
-        private UserPreferenceChanged l_UserPreferenceChanged;
+        private UserPreferenceChanged userPreferenceChanged;
 
         /// <summary>
-        /// Custom accessors that update l_UserPreferenceChanged without a lock: each pass combines
+        /// Custom accessors that update userPreferenceChanged without a lock: each pass combines
         /// or removes against a snapshot and retries until CompareExchange sees that no other
         /// thread replaced the field in between.
         /// </summary>
@@ -56,33 +56,33 @@ namespace Keiki
         {
             add
             {
-                UserPreferenceChanged l_Preference = l_UserPreferenceChanged;
-                UserPreferenceChanged lr_Preference;
+                UserPreferenceChanged current = userPreferenceChanged;
+                UserPreferenceChanged snapshot;
                 do
                 {
-                    lr_Preference = l_Preference;
+                    snapshot = current;
                     // Combine with a null snapshot returns value itself, so the first subscriber
                     // needs no special case.
-                    UserPreferenceChanged lu_Preference = (UserPreferenceChanged)System.Delegate.Combine(lr_Preference, value);
+                    UserPreferenceChanged updated = (UserPreferenceChanged)System.Delegate.Combine(snapshot, value);
                     // CompareExchange returns the field's previous value; if it differs from the
                     // snapshot the write did not happen and the loop repeats with the fresh value.
-                    l_Preference = System.Threading.Interlocked.CompareExchange(ref l_UserPreferenceChanged, lu_Preference, lr_Preference);
+                    current = System.Threading.Interlocked.CompareExchange(ref userPreferenceChanged, updated, snapshot);
                 }
-                while (l_Preference != lr_Preference);
+                while (current != snapshot);
             }
             remove
             {
-                UserPreferenceChanged l_Preference = l_UserPreferenceChanged;
-                UserPreferenceChanged lr_Preference;
+                UserPreferenceChanged current = userPreferenceChanged;
+                UserPreferenceChanged snapshot;
                 do
                 {
-                    lr_Preference = l_Preference;
+                    snapshot = current;
                     // Remove returns null once the last delegate is taken out, which leaves the
                     // field null just as SetHandlers expects before it subscribes again.
-                    UserPreferenceChanged lu_Preference = (UserPreferenceChanged)System.Delegate.Remove(lr_Preference, value);
-                    l_Preference = System.Threading.Interlocked.CompareExchange(ref l_UserPreferenceChanged, lu_Preference, lr_Preference);
+                    UserPreferenceChanged updated = (UserPreferenceChanged)System.Delegate.Remove(snapshot, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref userPreferenceChanged, updated, snapshot);
                 }
-                while (l_Preference != lr_Preference);
+                while (current != snapshot);
             }
         }
 
@@ -185,7 +185,7 @@ namespace Keiki
             this.Pinned = false;
             this.MouseClickToHideNotifyIcon = false;
             this.PreferenceEventHandler = null;
-            this.l_UserPreferenceChanged = null;
+            this.userPreferenceChanged = null;
 
             // Create the NotifyIcon.
             this.CreateNotifyIcon();
@@ -531,12 +531,12 @@ namespace Keiki
         /// </summary>
         private void SetHandlers()
         {
-            if (this.l_UserPreferenceChanged == null && this.PreferenceEventHandler == null)
+            if (this.userPreferenceChanged == null && this.PreferenceEventHandler == null)
             {
-                this.l_UserPreferenceChanged = new UserPreferenceChanged(DesktopPreferenceChangedHandler);
+                this.userPreferenceChanged = new UserPreferenceChanged(DesktopPreferenceChangedHandler);
                 // The instance stored here is the one later given to -=, so unsubscribing matches
                 // the exact delegate that was added.
-                this.PreferenceEventHandler = new UserPreferenceChangedEventHandler(this.l_UserPreferenceChanged.Invoke);
+                this.PreferenceEventHandler = new UserPreferenceChangedEventHandler(this.userPreferenceChanged.Invoke);
                 SystemEvents.UserPreferenceChanged += this.PreferenceEventHandler;
             }
         }
@@ -547,12 +547,12 @@ namespace Keiki
         /// </summary>
         private void ReleaseHandlers()
         {
-            if (this.l_UserPreferenceChanged != null || this.PreferenceEventHandler != null)
+            if (this.userPreferenceChanged != null || this.PreferenceEventHandler != null)
             {
                 try
                 {
                     SystemEvents.UserPreferenceChanged -= this.PreferenceEventHandler;
-                    this.l_UserPreferenceChanged = null;
+                    this.userPreferenceChanged = null;
                     this.PreferenceEventHandler = null;
                 }
                 catch
@@ -1295,18 +1295,18 @@ namespace Keiki
                 switch (currentconfig)
                 {
                     case UsageViewConfiguration.NoDownloadUploadNoOffpeak:
-                        this.LeftPanel.Children.Add(PeakDataBlock as UIElement);
-                        this.LeftPanel.Children.Add(PeakTargetBlock as UIElement);
-                        this.LeftPanel.Children.Add(DateBlock as UIElement);
-                        this.LeftPanel.Children.Add(UpdateBlock as UIElement);
+                        this.LeftPanel.Children.Add(PeakDataBlock);
+                        this.LeftPanel.Children.Add(PeakTargetBlock);
+                        this.LeftPanel.Children.Add(DateBlock);
+                        this.LeftPanel.Children.Add(UpdateBlock);
                         break;
                     case UsageViewConfiguration.DownloadUploadNoOffpeak:
-                        this.LeftPanel.Children.Add(PeakDataBlock as UIElement);
-                        this.LeftPanel.Children.Add(PeakDownloadBlock as UIElement);
-                        this.LeftPanel.Children.Add(PeakUploadBlock as UIElement);
-                        this.RightPanel.Children.Add(PeakTargetBlock as UIElement);
-                        this.RightPanel.Children.Add(DateBlock as UIElement);
-                        this.RightPanel.Children.Add(UpdateBlock as UIElement);
+                        this.LeftPanel.Children.Add(PeakDataBlock);
+                        this.LeftPanel.Children.Add(PeakDownloadBlock);
+                        this.LeftPanel.Children.Add(PeakUploadBlock);
+                        this.RightPanel.Children.Add(PeakTargetBlock);
+                        this.RightPanel.Children.Add(DateBlock);
+                        this.RightPanel.Children.Add(UpdateBlock);
                         break;
                     case UsageViewConfiguration.NoDownloadUploadOffpeak:
                         this.LeftPanel.Children.Add(this.PeakDataBlock);
@@ -1611,7 +1611,7 @@ namespace Keiki
 
             // A new BalloonTipClicked handler is added each time this runs, and earlier ones are
             // never removed.
-            notifyicon.BalloonTipClicked += delegate (Object e, EventArgs s)
+            notifyicon.BalloonTipClicked += delegate (Object s, EventArgs e)
             {
                 this.PromptApplicationUpdate();
             };
